@@ -1,0 +1,20 @@
+using Caliburn.Micro;
+using torvebex.Models;
+using torvebex.Models.Db;
+using SkiaSharp;
+
+namespace torvebex.ViewModels
+{
+    /// <summary>
+    /// Holds no state or behaviour yet; it only provides the calibration-selection screen.
+    /// </summary>
+    public class CalibrationSelectViewModel : Screen
+    {
+        
+
+        public CalibrationSelectViewModel()
+        {
+            
+        }
+    }
+}

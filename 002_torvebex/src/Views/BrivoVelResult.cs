@@ -1,0 +1,13 @@
+namespace torvebex.Views
+{
+    /// <summary>
+    /// The answer chosen in a dialog, such as Yes, No, Ok or Cancel.
+    /// </summary>
+    public enum BrivoVelResult
+    {
+        Yes,
+        No,
+        Ok,
+        Cancel
+    }
+}
