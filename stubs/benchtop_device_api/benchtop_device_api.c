@@ -1,8 +1,9 @@
 /*
  * Stand-in for benchtop_device_api.dll, the analyser's device library (the real one cannot be had here).
  * It simulates one analyser in memory behind every bt_api_* function that SensorController declares.
- * It opens no serial port and no socket: "connecting" to a port name or an address only marks the
- * simulated unit as connected. The test build compiles it into benchtop_device_api.dll.so.
+ * It opens no serial port and no socket. The simulated unit hangs on the Ethernet link: any address
+ * "connects" (it only marks the unit connected) and no serial port has an analyser behind it.
+ * The test build compiles it into benchtop_device_api.dll.so.
  *
  * The simulated unit: a serial number and firmware version; a lamp; 64-pixel scans that read the dark
  * level with the lamp off, the empty light path on the first scans after the lamp comes on (the
@@ -69,7 +70,8 @@ static int open_link(void)
 
 int bt_api_serial_init(const char *com_port)
 {
-    return com_port != NULL && com_port[0] != '\0' ? open_link() : 1;
+    (void)com_port;
+    return 1;
 }
 
 int bt_api_ethernet_init(const char *ip_address, uint32_t port, uint32_t timeout)

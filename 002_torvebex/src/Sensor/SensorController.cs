@@ -32,6 +32,12 @@ namespace torvebex.Sensor
         ILoggerService logger;
         IScaleReader scaleReader;
 
+        public SensorController(ILoggerService logger, IScaleReader scaleReader)
+        {
+            this.logger = logger;
+            this.scaleReader = scaleReader;
+        }
+
         // px_drv_api imports
         private const string DLLNAME = "benchtop_device_api.dll";
 
@@ -669,7 +675,7 @@ namespace torvebex.Sensor
                 Marshal.Copy(parameterBytes, 0, buffer, parameterBytes.Length);
                 Marshal.WriteByte(buffer, parameterBytes.Length, 0);
 
-                int status = bt_api_update_calibration_info(parameterBytes.Length, area_index, buffer);
+                int status = bt_api_update_calibration_info(area_index, parameterBytes.Length, buffer);
 
                 if (status != 0)
                 {
