@@ -15,6 +15,7 @@ using DocumentFormat.OpenXml.Office2019.Word.Cid;
 using System.Collections.Immutable;
 using System.Globalization;
 using static NLog.Targets.ConsoleOutputColor;
+using Calibration = torvebex.Models.Calibration;
 
 namespace torvebex.Database
 {

@@ -1,9 +1,8 @@
 using Dapper;
 using torvebex.Cloud.CloudModels;
-using torvebex.Cloud.CloudModels.Settings;
 using torvebex.Models;
 using torvebex.Utils;
-using torvebex.Utils.Sqlite;
+using Calibration = torvebex.Models.Calibration;
 using Microsoft.Data.Sqlite;
 
 namespace torvebex.Database

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Caliburn.Micro;
 using torvebex.ViewModels;
 using System.Windows.Input;
-using Keyboard = torvebex.Utils.Keyboard;
 using torvebex.Database;
 using NLog;
 using torvebex.Sensor;

@@ -1,11 +1,11 @@
 using System.Runtime.InteropServices;
-using MathModule;
+using static torvebex.Sensor.MathModule;
 
 namespace torvebex.Sensor;
 
 public class MUtils
 {
-    public static IntPtr CreateDoublePointer(double? value)
+    public static IntPtr CreateDoublePointer(double? value = null)
     {
         var ptr = Marshal.AllocHGlobal(sizeof(double));
         if (value != null)
@@ -16,7 +16,7 @@ public class MUtils
     }
     
     // For uint32
-    public static IntPtr CreateUint32Pointer(uint? value)
+    public static IntPtr CreateUint32Pointer(uint? value = null)
     {
         var outputUint32 = Marshal.AllocHGlobal(sizeof(uint));
         // The cast keeps the bit pattern, so values above int.MaxValue are stored unchanged as

@@ -1,17 +1,13 @@
 using torvebex.Cloud.CloudModels;
-using torvebex.Data;
 using torvebex.Database;
-using torvebex.Enums;
-using torvebex.Exceptions;
-using torvebex.Helpers;
-using torvebex.Logging;
 using torvebex.Models;
-using torvebex.Services;
 using Newtonsoft.Json;
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
-using static MathModule;
+using static torvebex.Sensor.MathModule;
+using static torvebex.Sensor.Models;
+using Compound = torvebex.Sensor.MathModule.Compound;
 
 namespace torvebex.Sensor
 {

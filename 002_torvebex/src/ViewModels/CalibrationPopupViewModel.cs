@@ -1,7 +1,5 @@
 using Caliburn.Micro;
 using torvebex.Models;
-using torvebex.Models.Db;
-using torvebex.Services;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

@@ -1,6 +1,5 @@
 using Caliburn.Micro;
 using torvebex.Models;
-using torvebex.Models.Db;
 using SkiaSharp;
 
 namespace torvebex.ViewModels

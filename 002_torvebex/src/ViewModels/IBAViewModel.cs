@@ -7,6 +7,7 @@ using torvebex.Cloud.CloudModels;
 using torvebex.Database;
 using torvebex.Models;
 using torvebex.Views;
+using Calibration = torvebex.Models.Calibration;
 
 namespace torvebex.ViewModels;
 

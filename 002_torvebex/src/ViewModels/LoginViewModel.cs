@@ -1,6 +1,5 @@
 using torvebex.Cloud;
 using torvebex.Database;
-using torvebex.Dto;
 using torvebex.Views;
 using System;
 using System.Net.NetworkInformation;

@@ -1,6 +1,5 @@
 using Caliburn.Micro;
 using torvebex.Database;
-using torvebex.Messages;
 using torvebex.Properties;
 
 namespace torvebex.ViewModels;

@@ -1,0 +1,24 @@
+using System.Runtime.CompilerServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace torvebex.Tests
+{
+    /// <summary>
+    /// Points the per-user data folder at a temporary directory before any test runs.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static string Home { get; private set; } = "";
+
+        [ModuleInitializer]
+        internal static void Initialize()
+        {
+            Home = Path.Combine(Path.GetTempPath(), "torvebex-tests-" + Guid.NewGuid().ToString("N"));
+            // GetFolderPath gives an empty path for a data folder that does not exist
+            Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        }
+    }
+}
