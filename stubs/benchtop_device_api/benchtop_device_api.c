@@ -29,7 +29,7 @@ static int sensor_ready;
 static int lamp_on;
 static int lit_reads;
 static uint32_t noise_state = 12345u;
-static unsigned char sw_version[3] = {1, 4, 12};
+static unsigned char sw_version[3] = {3, 1, 0};
 static char audit_areas[AUDIT_AREAS][AUDIT_AREA_SIZE];
 static int audit_area;
 static int audit_next_id = 1;

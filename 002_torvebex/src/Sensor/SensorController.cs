@@ -170,7 +170,7 @@ namespace torvebex.Sensor
         public bool TryEthernetConnection()
         {
             const uint port = 10001;
-            const string ip_address = "192.168.4.190";
+            string ip_address = AppSettings.Instance.SensorIpAddress;
 
             logger.LogInfo("Trying to connect to ethernet");
 
