@@ -70,7 +70,7 @@ namespace torvebex.Sensor
             var oldValues = Fields(previous).ToDictionary(field => field.Key, field => field.Value);
             foreach (var (name, value) in Fields(current))
             {
-                oldValues.TryGetValue(name, out var oldValue);
+                var oldValue = oldValues.GetValueOrDefault(name, "");
                 if (oldValue != value)
                 {
                     _sensorController.AppendAuditLog($"{category};{name};{oldValue};{value};");
