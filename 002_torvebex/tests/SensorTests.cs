@@ -162,8 +162,8 @@ namespace torvebex.Tests
             Assert.Equal("ID;Timestamp;Category;ParameterName;OldValue;NewValue;", log[0]);
             Assert.EndsWith(";Test;Entry;299;300", log[1]);
             var ids = log.Skip(1).Select(line => int.Parse(line.Split(';')[0])).ToList();
-            Assert.Equal(ids.OrderByDescending(id => id), ids);
             Assert.True(ids.Count > 100);
+            Assert.Equal(Enumerable.Range(0, ids.Count).Select(i => ids[0] - i), ids);
         }
 
         [Fact]
