@@ -1,5 +1,4 @@
 using torvebex.Database;
-using torvebex.Exceptions;
 using torvebex.Models;
 using torvebex.Properties;
 using torvebex.Views;
