@@ -69,17 +69,13 @@ namespace torvebex.Utils
         }
 
         /// <summary>
-        /// Percentages are rounded with settings.PercentageFormat and written with the decimals the
-        /// Excel sheet shows for them: one when the resolution is exactly 0.1, two otherwise. Slopes
-        /// always have two decimals. Numbers use a dot as decimal separator; a null value is empty.
+        /// Percentages are written with settings.PercentageFormat, which follows the resolution as the
+        /// Excel sheet's number styles do (one decimal at 0.1, two otherwise). Slopes always have two
+        /// decimals. Numbers use a dot as decimal separator; a null value is empty.
         /// </summary>
         private static List<string> CreateRow(MeasurementSession m, AppSettings settings, bool hideOil, double? glutenIsoMean)
         {
-            string decimals = settings.Resolution == 0.1 ? "0.0" : "0.00";
-            string Pct(double? v) => v.HasValue
-                ? double.Parse(string.Format(CultureInfo.InvariantCulture, settings.PercentageFormat, v.Value), CultureInfo.InvariantCulture)
-                    .ToString(decimals, CultureInfo.InvariantCulture)
-                : "";
+            string Pct(double? v) => v.HasValue ? string.Format(CultureInfo.InvariantCulture, settings.PercentageFormat, v.Value) : "";
             static string Slope(double? v) => v.HasValue ? v.Value.ToString("F2", CultureInfo.InvariantCulture) : "";
 
             var row = new List<string>
