@@ -39,6 +39,8 @@ namespace torvebex
             Application.Current.DispatcherUnhandledException += new DispatcherUnhandledExceptionEventHandler(AppDispatcherUnhandledException);
 
             string version = ApplicationConstants.GetSoftwareVersion();
+            try
+            {
             SentrySdk.Init(o =>
             {
                 o.Dsn = "<SENTRY_DSN>";
@@ -47,6 +49,12 @@ namespace torvebex
                 o.MaxBreadcrumbs = 50; // Set a higher limit for more detailed breadcrumbs
                 o.Release = version;
             });
+            }
+            // Without the hidden DSN written in, Sentry refuses the placeholder: the start goes on without crash reports.
+            catch (UriFormatException e)
+            {
+                LoggerService.Instance.LogError(e);
+            }
 
             // Attaches the stored user email to Sentry events when one is already saved.
             if (!string.IsNullOrEmpty(AppSettings.Instance.UserEmail))

@@ -390,7 +390,7 @@ namespace torvebex.ViewModels
         
         public void NewMeasurement()
         {
-            _eventAggregator.PublishOnCurrentThreadAsync(new NavigateToMeasureViewMessage());
+            _eventAggregator.PublishOnCurrentThreadAsync(new NavigateToMeasureViewMessage(null));
             TryCloseAsync();
         }
 

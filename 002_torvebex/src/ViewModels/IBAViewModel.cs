@@ -646,8 +646,8 @@ public class IBAViewModel : Screen
             var slopeWarning = new BrivoVel();
             slopeWarning.ConfigureConfirmWithCheckbox(
                 Properties.Resources.IBAChangeSlopeTitle, Properties.Resources.IBAChangeSlopeMessage,
-                Properties.Resources.Save, Properties.Resources.Cancel, Properties.Resources.IBAChangeSlopeCheckbox);
-            if (slopeWarning.ShowAndAwaitResult() != MessageBoxResult.OK)
+                Properties.Resources.Save, Properties.Resources.Cancel, Properties.Resources.IBAChangeSlopeCheckbox, true);
+            if (slopeWarning.ShowAndAwaitResult() != BrivoVelResult.Yes)
             {
                 IBASaveStatus = "";
                 return;

@@ -1,6 +1,5 @@
 using torvebex.Cloud;
 using torvebex.Database;
-using torvebex.Dto;
 using torvebex.Views;
 using System;
 using System.Net.NetworkInformation;
@@ -115,7 +114,7 @@ namespace torvebex.ViewModels
                     BrivoVel updateMessageBox = new BrivoVel();
                     updateMessageBox.ConfigureYesNoStatic(Resources.AppUpdateAvailableMessage, Resources.AppUpdateAvailableTitle);
 
-                    if (updateMessageBox.ShowAndAwaitResult() == BrivoVel.Result.Yes)
+                    if (updateMessageBox.ShowAndAwaitResult() == BrivoVelResult.Yes)
                     {
                         // The loading state is never reset after the update starts, so the screen
                         // stays busy.

@@ -1009,7 +1009,7 @@ public class SettingsViewModel : LanguageChangeViewModelBase
         var logoutConfirmed = messageBox.ShowAndAwaitResult();
         // Any answer other than Yes leaves the session untouched. On Yes, both cloud and local
         // sessions are ended before the application shuts down.
-        if (logoutConfirmed == BrivoVel.Result.Yes)
+        if (logoutConfirmed == BrivoVelResult.Yes)
         {
             _cloudService.Logout();
             _dataService.Logout();
