@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace torvebex.Views
+{
+    public partial class LoginView : Window
+    {
+        public LoginView()
+        {
+            InitializeComponent();
+        }
+    }
+}
