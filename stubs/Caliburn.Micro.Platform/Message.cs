@@ -45,7 +45,7 @@ namespace Caliburn.Micro
                 var eventInfo = d.GetType().GetEvent(eventName)
                     ?? throw new ArgumentException($"{d.GetType().Name} has no event {eventName}");
                 var trigger = new Trigger(d, match.Groups["action"].Value.Trim());
-                var handler = Delegate.CreateDelegate(eventInfo.EventHandlerType, trigger, nameof(Trigger.Fire));
+                var handler = Delegate.CreateDelegate(eventInfo.EventHandlerType, trigger, typeof(Trigger).GetMethod(nameof(Trigger.Fire)));
                 eventInfo.AddEventHandler(d, handler);
             }
         }
