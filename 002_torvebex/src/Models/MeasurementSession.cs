@@ -14,7 +14,7 @@ namespace torvebex.Models
     {
         private string? _name;
         private string? _notes;
-        private bool _isUploaded;
+        private int _isUploaded;
         private bool _isSelected;
 
         public event PropertyChangedEventHandler? PropertyChanged;
@@ -26,7 +26,7 @@ namespace torvebex.Models
         public string? CalibrationVersion { get; set; }
         public string? Name { get => _name; set => SetField(ref _name, value); }
         public string? Notes { get => _notes; set => SetField(ref _notes, value); }
-        public bool IsUploaded { get => _isUploaded; set => SetField(ref _isUploaded, value); }
+        public int IsUploaded { get => _isUploaded; set => SetField(ref _isUploaded, value); }
         public int NumberOfMeasurements { get; set; }
 
         public double? ProteinMin { get; set; }
