@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using torvebex.Database;
 using torvebex.Properties;
-using torvebex.Services.Plotting;
 
 namespace torvebex.Views
 {
