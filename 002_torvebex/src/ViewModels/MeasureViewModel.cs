@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using Caliburn.Micro;
 using Microsoft.Win32;
+using Newtonsoft.Json;
 using torvebex.Cloud;
 using torvebex.Database;
 using torvebex.Models;
@@ -464,7 +465,7 @@ public class MeasureViewModel : Screen,
             StartedAt = DateTime.Now.ToString("O"),
             Uuid = Guid.NewGuid().ToString(),
             Calibration = calibrationUuid,
-            IsUploaded = 0,
+            IsUploaded = false,
             CalibrationVersion = measurementSettings.calibrationVectors.version,
             Device = _measurementCoordinator.GetLastReadSerialNumber(),
             DeviceConfiguration = measurementSettings.deviceConfiguration.uuid,
@@ -590,7 +591,7 @@ public class MeasureViewModel : Screen,
 
     private static string ToHistogramList(double[] values)
     {
-        return string.Join(",", values.Select(v => v.ToString(CultureInfo.InvariantCulture)));
+        return JsonConvert.SerializeObject(values);
     }
 
     private async Task UploadSession(MeasurementSession session)
@@ -602,7 +603,7 @@ public class MeasureViewModel : Screen,
         {
             await _cloudService.UploadLabSessionWithAllMeasurements(session, _dataService.GetAllMeasurementsForSession(session.ID));
             // Marked only after the cloud call returned, as HistoryViewModel does.
-            session.IsUploaded = 1;
+            session.IsUploaded = true;
             _dataService.UpdateMeasurementSession(session);
         }
         catch (MeasurementUploadException e)
@@ -672,7 +673,7 @@ public class MeasureViewModel : Screen,
         Session.Hectolitre = Hectolitre;
         _dataService.UpdateSessionDetails(Session.ID, SessionName, SessionNotes, Hectolitre);
 
-        if (Session.IsUploaded != 1) return;
+        if (!Session.IsUploaded) return;
         if (!_cloudService.IsInternetAvailable())
         {
             BrivoVel.ShowNoInternetStatic();
