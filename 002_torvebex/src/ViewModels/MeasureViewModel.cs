@@ -350,7 +350,7 @@ public class MeasureViewModel : Screen,
             var measurementSettings = await Task.Run(() => ApplySettings(calibration.Uuid!));
             if (measurementSettings == null)
             {
-                BrivoVel.ShowErrorStatic(Resources.LoadingCalibrationSettings, Resources.Error);
+                BrivoVel.ShowErrorStatic(Resources.ErrorSettingsDownload, Resources.Error);
                 return;
             }
 
@@ -755,7 +755,7 @@ public class MeasureViewModel : Screen,
             }
             if (measurementSettings == null)
             {
-                BrivoVel.ShowErrorStatic(Resources.LoadingCalibrationSettings, Resources.Error);
+                BrivoVel.ShowErrorStatic(Resources.ErrorSettingsDownload, Resources.Error);
                 return Task.CompletedTask;
             }
             var mass = message.FilledCupMass.Value - (_settings.ScaleCupTare ?? 0);
