@@ -428,8 +428,6 @@ public class MeasureViewModel : Screen,
         if (chosen != null)
         {
             _settings.SelectedCalibration = chosen.Uuid;
-            HideOil = _dataService.ShouldHideOilForCalibration(chosen.Uuid!);
-            ChartViewModel.ForceHideOil = HideOil;
             NotifyOfPropertyChange(() => CalibrationName);
         }
         return chosen;
@@ -788,9 +786,10 @@ public class MeasureViewModel : Screen,
 
     public Task HandleAsync(MeasureSettingsChangedEvent message, CancellationToken cancellationToken)
     {
-        // Resolution (percentage format), simple view and moisture bases: the shown values and
-        // the chart's view choice are read again.
+        // Resolution (percentage format), simple view, calibration and moisture bases: the shown
+        // values, the calibration name and the chart's view choice are read again.
         NotifyOfPropertyChange(() => ShowSimpleView);
+        NotifyOfPropertyChange(() => CalibrationName);
         ChartViewModel.SetSimplifiedView();
         if (Session != null && State == SessionState.ShowingOldSession)
         {
