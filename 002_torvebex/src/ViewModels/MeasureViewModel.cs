@@ -381,7 +381,7 @@ public class MeasureViewModel : Screen,
         catch (ReferenceMeasurementException e)
         {
             _logger.LogError($"Reference measurement failed: {e.Message}");
-            BrivoVel.ShowErrorStatic(e.Message, Resources.ErrorStartingMeasurement);
+            BrivoVel.ShowErrorStatic(e.Message, Resources.Error);
         }
         catch (SensorException e)
         {
@@ -442,7 +442,8 @@ public class MeasureViewModel : Screen,
 
     /// <summary>
     /// Loads the connected device's settings for the calibration into the coordinator and writes
-    /// their parameters to the analyser. Null when the device or its settings are missing.
+    /// their parameters to the analyser. Null when the settings are missing; throws
+    /// SensorException when no analyser was read.
     /// </summary>
     private MeasurementSettings? ApplySettings(string calibrationUuid)
     {
