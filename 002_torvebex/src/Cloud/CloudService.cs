@@ -240,7 +240,13 @@ namespace torvebex.Cloud
         {
             _logger.LogDebug($"UploadLabSessionWithAllMeasurements: {session.Uuid} ({measurements.Count} measurements)");
             var body = JObject.FromObject(session, SnakeCase);
-            body["measurements"] = JArray.FromObject(measurements, SnakeCase);
+            var measurementsJson = JArray.FromObject(measurements, SnakeCase);
+            foreach (var measurement in measurementsJson.Children<JObject>())
+            {
+                // The scans go as they are; their JSON copy only serves the local database
+                measurement.Remove("scans_json");
+            }
+            body["measurements"] = measurementsJson;
             var text = await Write(HttpMethod.Post, "api/sessions", body, true).ConfigureAwait(false);
             var response = JsonConvert.DeserializeObject<LabSessionUploadResponse>(text);
             _logger.LogDebug($"Uploaded session {response?.MeasurementSessionUuid} with {response?.SampleMeasurementUuids?.Count} samples");

@@ -42,6 +42,13 @@ namespace torvebex.Database
         public DateTime? ScaleCupTareTimeUtc { get => Get<DateTime?>(null); set => Set(value); }
 
         /// <summary>
+        /// Base address of the cloud (CloudService); tests point it at a stand-in on 127.0.0.1.
+        /// </summary>
+        public string CloudBaseUrl { get => Get(ApplicationConstants.USE_STAGING ? StagingCloudUrl : CloudUrl); set => Set(value); }
+        private const string CloudUrl = "https://api.example/";
+        private const string StagingCloudUrl = "https://staging.api.example/";
+
+        /// <summary>
         /// Composite format of a percentage at the chosen resolution, e.g. "{0:0.0}".
         /// </summary>
         [JsonIgnore]
