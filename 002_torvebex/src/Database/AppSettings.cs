@@ -40,6 +40,7 @@ namespace torvebex.Database
         public double HectolitreContainerVolumeLiters { get => Get(0.25); set => Set(value); }
         public double? ScaleCupTare { get => Get<double?>(null); set => Set(value); }
         public DateTime? ScaleCupTareTimeUtc { get => Get<DateTime?>(null); set => Set(value); }
+        public string SensorIpAddress { get => Get("192.168.4.190"); set => Set(value); }
 
         /// <summary>
         /// Base address of the cloud (CloudService); tests point it at a stand-in on 127.0.0.1.
