@@ -9,6 +9,8 @@ using torvebex.Cloud;
 using torvebex.Cloud.CloudModels;
 using torvebex.Database;
 using torvebex.Models;
+using torvebex.Sensor;
+using torvebex.Utils;
 
 namespace torvebex.Tests
 {
@@ -162,6 +164,17 @@ namespace torvebex.Tests
             var sbc = data.GetDeviceSettings(AllowedDevice, SbcCalibration, AppSettings.Instance);
             Assert.Equal((SbcCalibration, "5e1f0c3a-0000-4000-8000-000000000005"), (sbc.corrections.calibration, sbc.corrections.factory_correction));
             Assert.Equal(sbc.deviceConfiguration.pixel_dimension, sbc.calibrationVectors.protein_regression_vector.Length);
+
+            // The measure screen's setup from them, on the analyser and maths stand-ins
+            AppSettings.Instance.SensorIpAddress = "127.0.0.1";
+            var coordinator = new MeasurementCoordinator(LoggerService.Instance, new SensorController(LoggerService.Instance, new ScaleReader(LoggerService.Instance)));
+            coordinator.ConnectSensor();
+            coordinator.SetSettings(sbc, false);
+            coordinator.SetSettings(gpr, false);
+            var ready = false;
+            coordinator.StartMeasuring(() => ready = true);
+            coordinator.DisconnectSensor();
+            Assert.True(ready);
         }
 
         [Fact]
