@@ -42,7 +42,7 @@ namespace torvebex.Database
 
         public static string GetSoftwareVersion()
         {
-            var version = Assembly.GetEntryAssembly()?.GetName().Version ?? typeof(ApplicationConstants).Assembly.GetName().Version;
+            var version = typeof(ApplicationConstants).Assembly.GetName().Version;
             return version == null ? "0.0.0" : $"{version.Major}.{version.Minor}.{version.Build}";
         }
 

@@ -464,7 +464,7 @@ public class MeasureViewModel : Screen,
             StartedAt = DateTime.Now.ToString("O"),
             Uuid = Guid.NewGuid().ToString(),
             Calibration = calibrationUuid,
-            IsUploaded = false,
+            IsUploaded = 0,
             CalibrationVersion = measurementSettings.calibrationVectors.version,
             Device = _measurementCoordinator.GetLastReadSerialNumber(),
             DeviceConfiguration = measurementSettings.deviceConfiguration.uuid,
@@ -602,7 +602,7 @@ public class MeasureViewModel : Screen,
         {
             await _cloudService.UploadLabSessionWithAllMeasurements(session, _dataService.GetAllMeasurementsForSession(session.ID));
             // Marked only after the cloud call returned, as HistoryViewModel does.
-            session.IsUploaded = true;
+            session.IsUploaded = 1;
             _dataService.UpdateMeasurementSession(session);
         }
         catch (MeasurementUploadException e)
@@ -672,7 +672,7 @@ public class MeasureViewModel : Screen,
         Session.Hectolitre = Hectolitre;
         _dataService.UpdateSessionDetails(Session.ID, SessionName, SessionNotes, Hectolitre);
 
-        if (!Session.IsUploaded) return;
+        if (Session.IsUploaded != 1) return;
         if (!_cloudService.IsInternetAvailable())
         {
             BrivoVel.ShowNoInternetStatic();
