@@ -106,6 +106,7 @@ namespace torvebex.Tests
             Assert.True(_cloud.IsInternetAvailable());
             Assert.True(_cloud.IsLoggedIn());
             Assert.NotNull(new TokenStore().LoadToken());
+            Assert.Equal(1, AppSettings.Instance.UserId);
             Assert.Equal(2, (await _cloud.GetCalibrations())!.Count);
             _cloud.Logout();
             var refused = await Assert.ThrowsAsync<CloudErrorException>(() => _cloud.GetCalibrations());

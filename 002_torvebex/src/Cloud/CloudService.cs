@@ -74,7 +74,11 @@ namespace torvebex.Cloud
                 {
                     return (false, ErrorMessage(response, text));
                 }
-                _tokenStore.SaveToken(JsonConvert.DeserializeObject<AuthResponse>(text)!.token);
+                var auth = JsonConvert.DeserializeObject<AuthResponse>(text)!;
+                _tokenStore.SaveToken(auth.token);
+                // Kept for the user parameters written to the analyser's audit log
+                _settings.UserId = auth.id;
+                _settings.UserPasswordChangedAt = auth.password_changed_at;
                 return (true, "");
             }
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException)

@@ -21,6 +21,8 @@ namespace torvebex.Database
         public static AppSettings Instance => _instance ??= Load();
 
         public string? UserEmail { get => Get<string?>(null); set => Set(value); }
+        public int UserId { get => Get(0); set => Set(value); }
+        public DateTime? UserPasswordChangedAt { get => Get<DateTime?>(null); set => Set(value); }
         public string? LastSyncTime { get => Get<string?>(null); set => Set(value); }
         public string Language { get => Get("en"); set => Set(value); }
         public bool ShowAdditionalResults { get => Get(true); set => Set(value); }

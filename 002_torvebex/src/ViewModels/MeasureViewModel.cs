@@ -453,6 +453,8 @@ public class MeasureViewModel : Screen,
         if (measurementSettings == null) return null;
         _measurementCoordinator.SetSettings(measurementSettings, _settings.DiagnosticsMode);
         _auditLogService.WriteCalibrationParameters(measurementSettings);
+        _auditLogService.WriteUserParameters(new UserParameters(_measurementCoordinator.GetSWVersion(), _measurementCoordinator.GetMathModuleVersion(),
+            ApplicationConstants.GetSoftwareVersion(), _settings.TemperatureUnitSetting.ToString(), _settings.UserId, _settings.UserPasswordChangedAt));
         return measurementSettings;
     }
 
