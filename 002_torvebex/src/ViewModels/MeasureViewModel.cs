@@ -241,6 +241,8 @@ public class MeasureViewModel : Screen,
             _hectolitre = value;
             NotifyOfPropertyChange(() => Hectolitre);
             NotifyOfPropertyChange(() => HectolitreText);
+            // The unit setting may have changed in the scale settings since the page was shown.
+            NotifyOfPropertyChange(() => HectolitreUnit);
         }
     }
 
@@ -354,6 +356,8 @@ public class MeasureViewModel : Screen,
                 return;
             }
 
+            // The auto-stop setting may have changed since the page was shown: re-read the stop button.
+            MeasureStatus.Refresh();
             MeasureStatus.CurrentStatus = MeasurementStatus.WaitingDelay;
             for (var seconds = _settings.SessionStartDelay; seconds > 0 && !_stopRequested; seconds--)
             {
