@@ -212,6 +212,7 @@ namespace torvebex.ViewModels
                             break;
                         case SensorState.SWVersionMismatch:
                             {
+                                ButtonContent = torvebex.Properties.Resources.UpdateSensor;
                                 IsLoading = false;
                                 LoadingStatus = torvebex.Properties.Resources.SensorCompatibilityError;
                                 var strTmpl = torvebex.Properties.Resources.ErrorSensorVersionMismatch;
@@ -220,7 +221,7 @@ namespace torvebex.ViewModels
                                 // the check in CheckSensor.
                                 var arg1 = _measurementCoordinator.GetSensorType() != SensorType.Ethernet ? (object)ApplicationConstants.SupportedUSBSensorSwVersion : ApplicationConstants.SupportedEthernetSwVersion;
                                 LoadingInfo = string.Format(strTmpl, arg0, arg1);
-                                ShowConnectSensorButton = false;
+                                ShowConnectSensorButton = true;
                                 ShowProgressBar = false;
                                 break;
                             }
