@@ -73,13 +73,16 @@ namespace torvebex.Database
 
         private static string FilePath => ApplicationConstants.GetFilePathInAppData(SettingsFileName);
 
-        private static AppSettings Load()
+        internal static AppSettings Load()
         {
             if (File.Exists(FilePath))
             {
                 try
                 {
-                    return JsonConvert.DeserializeObject<AppSettings>(File.ReadAllText(FilePath)) ?? new AppSettings();
+                    // Dates stay the text they were saved as: read back as DateTime, LastSyncTime's "o" text would
+                    // come back in another form, without its time zone.
+                    return JsonConvert.DeserializeObject<AppSettings>(File.ReadAllText(FilePath),
+                        new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }) ?? new AppSettings();
                 }
                 catch (JsonException ex)
                 {
