@@ -104,6 +104,24 @@ namespace torvebex.Tests
         }
 
         [Fact]
+        public void ASessionStoppedBeforeItsFirstSampleLeavesNoScansToTheNext()
+        {
+            var (coordinator, _) = Connect();
+            var settings = Settings(NewDataService(), SbcUuid);
+            settings.deviceSettings.collect_scans = true;
+            coordinator.SetSettings(settings, false);
+            coordinator.StartMeasuring(() => { });
+            Assert.Empty(coordinator.EndMeasurement(1, "stopped").Item1);
+
+            coordinator.SetSettings(settings, false);
+            coordinator.StartMeasuring(() => { });
+            coordinator.TakeSampleMeasurement(false);
+
+            // Reference and dark hold four scans each, the sample its own three
+            Assert.Equal(new[] { 4, 4, 3 }, coordinator.EndMeasurement(2, "next").Item1.Select(m => m.Scans!.Length));
+        }
+
+        [Fact]
         public void SamplesOverTheCompoundLimitsAreLeftOutUnlessInDiagnosticsMode()
         {
             var (coordinator, _) = Connect();

@@ -175,6 +175,13 @@ namespace torvebex.Sensor
                 // Resetting to slot 0 makes the next reference and sample scans start at the
                 // beginning of the arrays.
                 currentMeasurementIndex = 0;
+                // The per-sample lists and the auto-stop pause go with the slots: a session that ended
+                // without EndMeasurement's reset (no sample, failed reference, analyser error) leaves none of its
+                // scans, times or pause to the next one.
+                _measurement_times.Clear();
+                _sensor_values.Clear();
+                _scans.Clear();
+                AutoStopTriggered = 0;
 
                 if (_structs_set == false) // Init for the first time
                 {
