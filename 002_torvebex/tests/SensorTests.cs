@@ -160,7 +160,12 @@ namespace torvebex.Tests
             Assert.True(coordinator.HasSensorAuditLog());
 
             auditLog.WriteCalibrationParameters(settings);
-            auditLog.WriteUserParameters(new UserParameters(coordinator.GetSWVersion(), coordinator.GetMathModuleVersion(), ApplicationConstants.GetSoftwareVersion(), "Celsius", 42, null));
+            var user = new UserParameters(coordinator.GetSWVersion(), coordinator.GetMathModuleVersion(), ApplicationConstants.GetSoftwareVersion(), "Celsius", 42, new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc));
+            auditLog.WriteUserParameters(user);
+            int entries = coordinator.ReadAuditLog().Count;
+            // Unchanged parameters (in any time zone) add no entry
+            auditLog.WriteUserParameters(user);
+            Assert.Equal(entries, coordinator.ReadAuditLog().Count);
 
             var calibration = auditLog.ReadCalibrationParameters(3)!;
             Assert.Equal("sbc-1", calibration.CalibrationVersion);
@@ -168,7 +173,7 @@ namespace torvebex.Tests
             Assert.Equal("wet", calibration.ProteinBasis);
             Assert.Equal(42, auditLog.ReadUserParameters()!.User);
             Assert.Equal("2.4.1-standin", auditLog.ReadUserParameters()!.MathVersion);
-            Assert.EndsWith(";User;User;;42", coordinator.ReadAuditLog()[1]);
+            Assert.EndsWith(";User;User;;42", coordinator.ReadAuditLog()[2]);
 
             // Enough entries to run over into the next areas of the ring.
             for (int i = 0; i < 300; i++)
