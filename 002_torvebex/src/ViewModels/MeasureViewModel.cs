@@ -354,6 +354,8 @@ public class MeasureViewModel : Screen,
                 return;
             }
 
+            // The auto-stop setting may have changed since the status was shown: its label and stop button follow it.
+            MeasureStatus.Refresh();
             MeasureStatus.CurrentStatus = MeasurementStatus.WaitingDelay;
             for (var seconds = _settings.SessionStartDelay; seconds > 0 && !_stopRequested; seconds--)
             {
