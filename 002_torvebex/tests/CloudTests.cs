@@ -174,8 +174,11 @@ namespace torvebex.Tests
             coordinator.SetSettings(gpr, false);
             var ready = false;
             coordinator.StartMeasuring(() => ready = true);
+            // The synced calibration's limits take the stand-in analyser's grain: the sample has a result
+            var sample = coordinator.TakeSampleMeasurement(false);
             coordinator.DisconnectSensor();
             Assert.True(ready);
+            Assert.NotNull(sample.Item1);
         }
 
         [Fact]
