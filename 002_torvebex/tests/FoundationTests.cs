@@ -34,14 +34,18 @@ namespace torvebex.Tests
             settings.Resolution = 0.01;
             settings.TemperatureUnitSetting = AppSettings.TemperatureUnit.Fahrenheit;
             settings.ScaleCupTare = 12.5;
+            settings.ScaleCupTareTimeUtc = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            settings.SyncComplete();
             settings.SetMoistureBase("cal-1", new MoistureBase { Protein = 0.12, Oil = 0.0 }).Wait();
 
-            var reloaded = JsonConvert.DeserializeObject<AppSettings>(File.ReadAllText(ApplicationConstants.GetFilePathInAppData("settings.json")))!;
+            var reloaded = AppSettings.Parse(File.ReadAllText(ApplicationConstants.GetFilePathInAppData("settings.json")));
 
             Assert.Equal(0.5, reloaded.BinSize);
             Assert.Equal("{0:0.00}", reloaded.PercentageFormat);
             Assert.Equal(AppSettings.TemperatureUnit.Fahrenheit, reloaded.TemperatureUnitSetting);
             Assert.Equal(12.5, reloaded.ScaleCupTare);
+            Assert.Equal(settings.ScaleCupTareTimeUtc, reloaded.ScaleCupTareTimeUtc);
+            Assert.Equal(settings.LastSyncTime, reloaded.LastSyncTime);
             Assert.Equal(0.12, reloaded.GetMoistureBase("cal-1").Protein);
             Assert.Equal(0.0, reloaded.GetMoistureBase("cal-1").Oil);
             Assert.Null(reloaded.GetMoistureBase("other").Protein);

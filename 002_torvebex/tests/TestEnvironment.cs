@@ -19,6 +19,7 @@ namespace torvebex.Tests
             Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Home, true);
         }
     }
 }

@@ -8,6 +8,7 @@ namespace torvebex.Database
     /// <summary>
     /// User settings, kept as JSON in the app data folder and saved on every change.
     /// </summary>
+    [JsonObject(MemberSerialization.OptIn)]
     public class AppSettings : IAppSettings
     {
         public enum TemperatureUnit { Celsius, Fahrenheit }
@@ -54,10 +55,8 @@ namespace torvebex.Database
         /// <summary>
         /// Composite format of a percentage at the chosen resolution, e.g. "{0:0.0}".
         /// </summary>
-        [JsonIgnore]
         public string PercentageFormat => Resolution == 0.1 ? "{0:0.0}" : "{0:0.00}";
 
-        [JsonIgnore]
         public string HectolitreWeightUnitString => HectolitreWeightUnitSetting switch
         {
             HectolitreWeightUnit.LbBuUsa => "lb/bu US",
@@ -79,7 +78,7 @@ namespace torvebex.Database
             {
                 try
                 {
-                    return JsonConvert.DeserializeObject<AppSettings>(File.ReadAllText(FilePath)) ?? new AppSettings();
+                    return Parse(File.ReadAllText(FilePath));
                 }
                 catch (JsonException ex)
                 {
@@ -87,6 +86,14 @@ namespace torvebex.Database
                 }
             }
             return new AppSettings();
+        }
+
+        /// <summary>
+        /// Reads stored settings; date strings such as LastSyncTime stay strings as written.
+        /// </summary>
+        public static AppSettings Parse(string json)
+        {
+            return JsonConvert.DeserializeObject<AppSettings>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }) ?? new AppSettings();
         }
 
         /// <summary>
@@ -126,6 +133,10 @@ namespace torvebex.Database
                 return defaultValue;
             }
             var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            if (type == typeof(DateTime))
+            {
+                return (T)(object)DateTime.Parse(value.ToString()!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            }
             return (T)(type.IsEnum ? Enum.Parse(type, value.ToString()!) : value is IConvertible ? Convert.ChangeType(value, type, CultureInfo.InvariantCulture) : value);
         }
 
