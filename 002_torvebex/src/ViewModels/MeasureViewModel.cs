@@ -356,7 +356,7 @@ public class MeasureViewModel : Screen,
                 return;
             }
 
-            // The auto-stop setting may have changed since the page was shown: re-read the stop button.
+            // The auto-stop setting may have changed since the status was shown: its label and stop button follow it.
             MeasureStatus.Refresh();
             MeasureStatus.CurrentStatus = MeasurementStatus.WaitingDelay;
             for (var seconds = _settings.SessionStartDelay; seconds > 0 && !_stopRequested; seconds--)
