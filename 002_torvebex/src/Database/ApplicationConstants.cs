@@ -16,7 +16,7 @@ namespace torvebex.Database
         public const bool MELLERIX = true;
 
         public static readonly string[] SupportedDeviceModels = { "B1", "F1" };
-        public static readonly string[] SupportedUSBSensorSwVersion = { "2.4.0", "2.4.1" };
+        public static readonly VersionList SupportedUSBSensorSwVersion = new() { "2.4.0", "2.4.1" };
         public const string SupportedEthernetSwVersion = "3.1.0";
 
         public static readonly string[] GLUTEN_IBA_UUIDS = { "9c9233e3-c01c-4a95-8155-95f876625e4e", "bad05c30-b195-4662-9f9b-6594bcaafcdf" };
@@ -31,6 +31,14 @@ namespace torvebex.Database
         public static readonly List<double?> DefaultMoistureMoistureBases = new() { null };
         public static readonly List<double?> DefaultCarbohydrateMoistureBases = new() { null, 0.0 };
         public static readonly List<double?> DefaultOilMoistureBases = new() { null, 0.0, 0.08, 0.09 };
+
+        /// <summary>
+        /// Versions that read as a list in messages.
+        /// </summary>
+        public class VersionList : List<string>
+        {
+            public override string ToString() => string.Join(", ", this);
+        }
 
         public static string FullFolderPath =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppDataSubfolder);

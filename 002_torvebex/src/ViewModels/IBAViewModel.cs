@@ -583,8 +583,8 @@ public class IBAViewModel : Screen
         SelectedDevice = device;
         var calibrationsForDevice = _dataService.GetCalibrationsForDevice(device?.SerialNumber);
         Calibrations = new ObservableCollection<Calibration>(calibrationsForDevice);
-        if (calibration != null && !Calibrations.Contains(calibration))
-            calibration = calibrationsForDevice.FirstOrDefault();
+        if (calibration != null)
+            calibration = Calibrations.FirstOrDefault(c => c.Uuid == calibration.Uuid) ?? calibrationsForDevice.FirstOrDefault();
         SelectedIBACalibration = calibration;
     }
 
@@ -613,9 +613,9 @@ public class IBAViewModel : Screen
 
         var moistureBase = _settings.GetMoistureBase(calibration);
         // The setting holds a fraction, so it is scaled to a percentage, and 10% is used when none
-        // is set. The oil base is also read from the protein value.
+        // is set.
         proteinMoistureBase = moistureBase.Protein * 100 ?? 10;
-        oilMoistureBase = moistureBase.Protein * 100 ?? 10;
+        oilMoistureBase = moistureBase.Oil * 100 ?? 10;
 
         await LoadDeviceCorrections();
     }
