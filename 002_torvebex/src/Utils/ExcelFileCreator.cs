@@ -282,7 +282,7 @@ namespace torvebex.Utils
         /// Every session yields one row after the header, so an empty list produces a sheet with
         /// only the header row.
         /// </summary>
-        private static SheetData CreateExcelRows(List<MeasurementSession> measurements,
+        internal static SheetData CreateExcelRows(List<MeasurementSession> measurements,
             AppSettings settings, Dictionary<string, bool> hideOilMap, Dictionary<int, double?>? glutenIsoMeanMap)
         {
             var sheetData = new SheetData();
