@@ -530,8 +530,8 @@ public class MeasureViewModel : Screen,
     }
 
     /// <summary>
-    /// Stores the session and its measurements, uploads it when auto sync is on, exports the CSV
-    /// when a path is set, and shows the stored session.
+    /// Stores the session and its measurements, uploads it when auto sync is on, shows the stored
+    /// session and exports it as CSV when a path is set.
     /// </summary>
     private async Task EndSession(MeasurementSession session, int samplesTaken)
     {
@@ -582,11 +582,11 @@ public class MeasureViewModel : Screen,
             _dataService.UpdateMeasurementSession(session);
 
             await UploadSession(session);
-            await ExportCsv(session);
 
-            // Read back as History opens it, so the page shows what was stored.
+            // Read back as History opens it, so the page shows and exports what was stored.
             var stored = _dataService.GetMeasurementSession(session.ID);
             ShowStoredSession(stored.Item1, stored.Item2);
+            await ExportCsv(stored.Item1);
         }
         finally
         {
@@ -623,12 +623,8 @@ public class MeasureViewModel : Screen,
     {
         if (string.IsNullOrEmpty(_settings.CsvFilePath)) return;
 
-        var samples = _dataService.GetAllMeasurementsForSession(session.ID)
-            .Where(m => m.SpectrumType == "sample").ToList();
-        var glutenIsoMeanMap = new Dictionary<int, double?>
-        {
-            [session.ID] = CreateAdditionalResults(session, samples).FirstOrDefault()?.Mean
-        };
+        // The shown session's additional results, the wet gluten mean first
+        var glutenIsoMeanMap = new Dictionary<int, double?> { [session.ID] = AdditionalResults.FirstOrDefault()?.Mean };
         try
         {
             await CsvCreator.WriteMeasurementsToCsv([session], _settings.CsvFilePath, _settings,
