@@ -169,7 +169,7 @@ public class UserParameters
             // An empty value means no password change was recorded and maps to null.
             var userPasswordChanged = parts[5].Split('=')[1];
             DateTime? passwordChanged = !string.IsNullOrEmpty(userPasswordChanged)
-                ? DateTimeOffset.FromUnixTimeSeconds(long.Parse(userPasswordChanged)).DateTime
+                ? DateTimeOffset.FromUnixTimeSeconds(long.Parse(userPasswordChanged)).UtcDateTime
                 : null;
 
             return new UserParameters(
@@ -190,8 +190,6 @@ public class UserParameters
 
     public string ToAuditLogRepresentation()
     {
-        // The cast treats an Unspecified DateTime as local time, so a value parsed from UTC
-        // seconds can serialize back shifted by the local UTC offset.
         string serializedDateTime = UserPasswordChanged.HasValue
             ? ((DateTimeOffset)UserPasswordChanged).ToUnixTimeSeconds().ToString()
             : "";

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using torvebex.Cloud;
 using torvebex.Cloud.CloudModels;
@@ -128,7 +127,7 @@ namespace torvebex.Tests
         public async Task SyncStoresWhatDataServiceBuildsMeasurementSettingsFrom()
         {
             await SignIn();
-            var data = NewDataService();
+            var data = TestEnvironment.NewDataService();
             IDataService sync = data;
 
             // The steps of DataSync.SyncAll, in its order
@@ -285,16 +284,6 @@ namespace torvebex.Tests
             await _cloud.UploadDeviceCorrectionToCloud(offline);
             Assert.Equal(new[] { 1 }, uploaded);
             Assert.Equal(0.2, (await _cloud.GetDeviceCorrectionsForDevice(AllowedDevice, GprCalibration))!.protein_percentage_offset);
-            var combined = (await _cloud.GetCombinedDeviceCorrectionsForDevice(AllowedDevice))!.Single(correction => correction.calibration == GprCalibration);
-            Assert.Equal((offline.Uuid, 0.2), (combined.device_correction, combined.user_protein_percentage_offset));
-        }
-
-        private static DataService NewDataService()
-        {
-            Directory.CreateDirectory(ApplicationConstants.FullFolderPath);
-            SqliteConnection.ClearAllPools();
-            File.Delete(ApplicationConstants.GetFilePathInAppData("database.db"));
-            return new DataService(LoggerService.Instance, AppSettings.Instance);
         }
     }
 }

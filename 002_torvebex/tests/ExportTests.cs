@@ -1,6 +1,5 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Microsoft.Data.Sqlite;
 using torvebex.Cloud.CloudModels;
 using torvebex.Database;
 using torvebex.Models;
@@ -59,7 +58,7 @@ namespace torvebex.Tests
         [Fact]
         public void ASessionWithNoMeasurementsIsExportedWithEmptyValues()
         {
-            var data = NewDataService();
+            var data = TestEnvironment.NewDataService();
             var settings = Settings();
             data.SyncCalibration(new CloudCalibration { uuid = GlutenCalibration, name_tr = "gluten wheat", calibration_type = "SBC", hide_oil_results = "false", species = "wheat" });
             data.AddMeasurementSession(NewSession(GlutenCalibration, DateTime.UtcNow));
@@ -82,7 +81,7 @@ namespace torvebex.Tests
         /// </summary>
         private static (DataService, AppSettings, List<MeasurementSession>) StoreTwoSessions()
         {
-            var data = NewDataService();
+            var data = TestEnvironment.NewDataService();
             var settings = Settings();
             data.SyncCalibration(new CloudCalibration { uuid = HiddenOilCalibration, name_tr = "hidden wheat", calibration_type = "SBC", hide_oil_results = "true", species = "wheat" });
             data.SyncCalibration(new CloudCalibration { uuid = GlutenCalibration, name_tr = "gluten wheat", calibration_type = "SBC", hide_oil_results = "false", species = "wheat" });
@@ -141,14 +140,6 @@ namespace torvebex.Tests
             return document.WorkbookPart!.WorksheetParts.Single().Worksheet.GetFirstChild<SheetData>()!.Elements<Row>()
                 .Select(row => row.Elements<Cell>().Select(c => (c.InlineString?.Text?.Text ?? c.CellValue?.Text ?? "", c.StyleIndex?.Value ?? 0)).ToList())
                 .ToList();
-        }
-
-        private static DataService NewDataService()
-        {
-            Directory.CreateDirectory(ApplicationConstants.FullFolderPath);
-            SqliteConnection.ClearAllPools();
-            File.Delete(ApplicationConstants.GetFilePathInAppData("database.db"));
-            return new DataService(LoggerService.Instance, AppSettings.Instance);
         }
     }
 }

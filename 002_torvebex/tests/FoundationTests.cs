@@ -54,7 +54,7 @@ namespace torvebex.Tests
         [Fact]
         public void DatabaseStoresReadsUpdatesAndRemovesASession()
         {
-            var data = NewDataService();
+            var data = TestEnvironment.NewDataService();
             data.SyncCalibration(new CloudCalibration { uuid = "9c9233e3-c01c-4a95-8155-95f876625e4e", name_tr = "wheat", calibration_type = "SBC", hide_oil_results = "true", species = "wheat" });
             data.InsertDeviceIfNotExists(new DeviceResponse { SerialNumber = 1001, DeviceModel = "B1", Calibrations = new[] { "9c9233e3-c01c-4a95-8155-95f876625e4e" } });
             data.InsertDeviceIfNotExists(new DeviceResponse { SerialNumber = 1001, DeviceModel = "B1", Calibrations = new[] { "9c9233e3-c01c-4a95-8155-95f876625e4e" } });
@@ -125,7 +125,7 @@ namespace torvebex.Tests
         [Fact]
         public void StoredSettingsFilesBecomeMeasurementSettingsAndAMissingFileGivesNull()
         {
-            var data = NewDataService();
+            var data = TestEnvironment.NewDataService();
             const string calibration = "cal-settings";
             DataService.SaveDeviceSettings(2002, JsonConvert.SerializeObject(new DeviceSettings
             {
@@ -196,14 +196,6 @@ namespace torvebex.Tests
             Assert.False(Constants.SkipMeasurementSave(new uint[] { 40110, 60120 }, false));
             Assert.True(Constants.SkipMeasurementSave(new uint[0], false));
             Assert.False(Constants.SkipMeasurementSave(new uint[] { 40110, 30300 }, true));
-        }
-
-        private static DataService NewDataService()
-        {
-            Directory.CreateDirectory(ApplicationConstants.FullFolderPath);
-            SqliteConnection.ClearAllPools();
-            File.Delete(ApplicationConstants.GetFilePathInAppData("database.db"));
-            return new DataService(LoggerService.Instance, AppSettings.Instance);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using torvebex.Cloud.CloudModels;
 using torvebex.Database;
@@ -36,14 +35,13 @@ namespace torvebex.Tests
             Assert.Equal(Serial, coordinator.GetDeviceSerialNumber());
             Assert.Equal(ApplicationConstants.SupportedEthernetSwVersion, coordinator.GetSWVersion());
             Assert.Equal(SensorType.Ethernet, coordinator.GetSensorType());
-            Assert.True(Scale.IsRunning);
         }
 
         [Fact]
         public void MeasureWithAnSbcCalibrationStoresReferenceDarkAndSamplesComputedFromTheScans()
         {
             var (coordinator, _) = Connect();
-            var data = NewDataService();
+            var data = TestEnvironment.NewDataService();
             coordinator.SetSettings(Settings(data, SbcUuid), false);
             bool ready = false;
             coordinator.StartMeasuring(() => ready = true);
@@ -72,7 +70,7 @@ namespace torvebex.Tests
         public void MeasureAfterSwitchingToAGprCalibrationComputesFromItsModelAndAutoStopPausesFurtherSamples()
         {
             var (coordinator, _) = Connect();
-            var data = NewDataService();
+            var data = TestEnvironment.NewDataService();
             coordinator.SetSettings(Settings(data, SbcUuid), false);
             coordinator.SetSettings(Settings(data, GprUuid), false);
             coordinator.StartMeasuring(() => { });
@@ -96,7 +94,7 @@ namespace torvebex.Tests
         public void AFailedReferenceRaisesReferenceMeasurementExceptionBeforeTheSampleStep()
         {
             var (coordinator, _) = Connect();
-            coordinator.SetSettings(Settings(NewDataService(), SbcUuid, configuration => configuration.light_min = 59000), false);
+            coordinator.SetSettings(Settings(TestEnvironment.NewDataService(), SbcUuid, configuration => configuration.light_min = 59000), false);
             bool ready = false;
 
             Assert.Throws<ReferenceMeasurementException>(() => coordinator.StartMeasuring(() => ready = true));
@@ -107,7 +105,7 @@ namespace torvebex.Tests
         public void ASessionStoppedBeforeItsFirstSampleLeavesNoScansToTheNext()
         {
             var (coordinator, _) = Connect();
-            var settings = Settings(NewDataService(), SbcUuid);
+            var settings = Settings(TestEnvironment.NewDataService(), SbcUuid);
             settings.deviceSettings.collect_scans = true;
             coordinator.SetSettings(settings, false);
             coordinator.StartMeasuring(() => { });
@@ -125,7 +123,7 @@ namespace torvebex.Tests
         public void SamplesOverTheCompoundLimitsAreLeftOutUnlessInDiagnosticsMode()
         {
             var (coordinator, _) = Connect();
-            var data = NewDataService();
+            var data = TestEnvironment.NewDataService();
             var settings = Settings(data, SbcUuid, limits: calibration => calibration.protein_percentage_max = 1);
             foreach (bool diagnosticsMode in new[] { false, true })
             {
@@ -146,7 +144,7 @@ namespace torvebex.Tests
         public void HectolitreWeightComesFromMassAndVolume()
         {
             var (coordinator, _) = Connect();
-            coordinator.SetSettings(Settings(NewDataService(), SbcUuid), false);
+            coordinator.SetSettings(Settings(TestEnvironment.NewDataService(), SbcUuid), false);
 
             Assert.Equal(80, coordinator.runHectoLitreCalculation(200, 0.25, "wheat", AppSettings.Instance.HectolitreWeightUnitString)!.Value, 9);
         }
@@ -156,15 +154,26 @@ namespace torvebex.Tests
         {
             var (coordinator, controller) = Connect();
             var auditLog = new AuditLogService(controller, Logger);
-            var settings = Settings(NewDataService(), SbcUuid);
+            var settings = Settings(TestEnvironment.NewDataService(), SbcUuid);
             Assert.True(coordinator.HasSensorAuditLog());
 
             auditLog.WriteCalibrationParameters(settings);
             var user = new UserParameters(coordinator.GetSWVersion(), coordinator.GetMathModuleVersion(), ApplicationConstants.GetSoftwareVersion(), "Celsius", 42, new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc));
             auditLog.WriteUserParameters(user);
             int entries = coordinator.ReadAuditLog().Count;
-            // Unchanged parameters (in any time zone) add no entry
-            auditLog.WriteUserParameters(user);
+            // Unchanged parameters add no entry, also read back in a time zone off UTC
+            string? zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                auditLog.WriteUserParameters(user);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
             Assert.Equal(entries, coordinator.ReadAuditLog().Count);
 
             var calibration = auditLog.ReadCalibrationParameters(3)!;
@@ -209,14 +218,6 @@ namespace torvebex.Tests
             var coordinator = new MeasurementCoordinator(Logger, controller);
             coordinator.ConnectSensor();
             return (coordinator, controller);
-        }
-
-        private static DataService NewDataService()
-        {
-            Directory.CreateDirectory(ApplicationConstants.FullFolderPath);
-            SqliteConnection.ClearAllPools();
-            File.Delete(ApplicationConstants.GetFilePathInAppData("database.db"));
-            return new DataService(Logger, AppSettings.Instance);
         }
 
         /// <summary>

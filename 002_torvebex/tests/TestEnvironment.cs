@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
+using Microsoft.Data.Sqlite;
+using torvebex.Database;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -20,6 +22,17 @@ namespace torvebex.Tests
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Home, true);
+        }
+
+        /// <summary>
+        /// A DataService on a new, empty database in the data folder.
+        /// </summary>
+        internal static DataService NewDataService()
+        {
+            Directory.CreateDirectory(ApplicationConstants.FullFolderPath);
+            SqliteConnection.ClearAllPools();
+            File.Delete(ApplicationConstants.GetFilePathInAppData("database.db"));
+            return new DataService(LoggerService.Instance, AppSettings.Instance);
         }
     }
 }

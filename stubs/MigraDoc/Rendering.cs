@@ -1,7 +1,6 @@
 // Stand-in for MigraDoc.Rendering of PDFsharp-MigraDoc (served only under the AGPL): a DocumentRenderer that
 // lays paragraphs, table rows and column charts out on A4 pages and draws them with PDFsharp's XGraphics,
 // and the extension XUnit.ToUnit().
-using System.Diagnostics;
 using System.Text;
 using MigraDoc.DocumentObjectModel;
 using MigraDoc.DocumentObjectModel.Shapes;
@@ -28,13 +27,8 @@ namespace MigraDoc.Rendering
 
         static DocumentRenderer()
         {
-            // PDFsharp's Core build draws text only through a font resolver: Windows has its own fonts,
-            // elsewhere fontconfig names a font file.
-            if (GlobalFontSettings.FontResolver is null)
-            {
-                if (OperatingSystem.IsWindows()) GlobalFontSettings.UseWindowsFontsUnderWindows = true;
-                else GlobalFontSettings.FontResolver = new FontConfigResolver();
-            }
+            // PDFsharp's Core build draws text only through a font resolver or with Windows' own fonts
+            if (GlobalFontSettings.FontResolver is null) GlobalFontSettings.UseWindowsFontsUnderWindows = true;
         }
 
         public DocumentRenderer(Document document)
@@ -422,24 +416,6 @@ namespace MigraDoc.Rendering
                 if (factor * magnitude >= raw) return factor * magnitude;
             }
             return 10 * magnitude;
-        }
-
-        /// <summary>
-        /// Asks fontconfig for the file of the nearest TrueType face of a family.
-        /// </summary>
-        sealed class FontConfigResolver : IFontResolver
-        {
-            public FontResolverInfo? ResolveTypeface(string familyName, bool isBold, bool isItalic)
-                => new($"{familyName}:fontformat=TrueType{(isBold ? ":bold" : "")}{(isItalic ? ":italic" : "")}");
-
-            public byte[]? GetFont(string faceName)
-            {
-                var startInfo = new ProcessStartInfo("fc-match", ["--format=%{file}", faceName]) { RedirectStandardOutput = true };
-                using Process fcMatch = Process.Start(startInfo)!;
-                string file = fcMatch.StandardOutput.ReadToEnd();
-                fcMatch.WaitForExit();
-                return File.ReadAllBytes(file);
-            }
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for RawPrint.NetStd (not served): IPrinter and Printer.PrintRawFile, which hand a file's bytes
-// unchanged to a printer's queue: the Windows spooler under Windows, CUPS (lp) elsewhere.
+// unchanged to a printer's queue through the Windows spooler.
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace RawPrint.NetStd
@@ -19,14 +18,6 @@ namespace RawPrint.NetStd
         /// </summary>
         public void PrintRawFile(string printer, string path, string documentName)
         {
-            if (!OperatingSystem.IsWindows())
-            {
-                using Process lp = Process.Start("lp", ["-d", printer, "-t", documentName, "-o", "raw", path]);
-                lp.WaitForExit();
-                if (lp.ExitCode != 0) throw new IOException($"lp exited with code {lp.ExitCode}");
-                return;
-            }
-
             byte[] bytes = File.ReadAllBytes(path);
             if (!OpenPrinter(printer, out IntPtr handle, IntPtr.Zero)) throw new Win32Exception();
             try

@@ -57,14 +57,7 @@ namespace torvebex.Sensor
 
         public UserParameters? ReadUserParameters()
         {
-            var parameters = UserParameters.CreateFromSensorData(_sensorController.GetPreviousParameters(UserParametersArea), _logger);
-            // The stored seconds come back as a UTC time of no kind, which would serialize shifted by the local UTC
-            // offset and show as a password change on every session start.
-            if (parameters?.UserPasswordChanged != null)
-            {
-                parameters.UserPasswordChanged = DateTime.SpecifyKind(parameters.UserPasswordChanged.Value, DateTimeKind.Utc);
-            }
-            return parameters;
+            return UserParameters.CreateFromSensorData(_sensorController.GetPreviousParameters(UserParametersArea), _logger);
         }
 
         private void Write(int area, string category, string? previous, string current)
