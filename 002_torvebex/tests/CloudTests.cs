@@ -212,10 +212,10 @@ namespace torvebex.Tests
             Assert.Null(await _cloud.IsUpdatesAvailable(lastSync, MultiUsageDevice.ToString()));
 
             var latest = (await _cloud.GetLatestBenchTopVersion())!;
-            Assert.Equal(("1.1.0", AppSettings.Instance.CloudBaseUrl + "downloads/installer.exe"), (latest.version, latest.installer_url));
+            Assert.Equal(("1.0.0", AppSettings.Instance.CloudBaseUrl + "downloads/installer.exe"), (latest.version, latest.installer_url));
             Assert.Equal("1.0.0", ApplicationConstants.GetSoftwareVersion());
-            Assert.True(ApplicationConstants.UpdateAvailable(latest.version));
-            Assert.False(ApplicationConstants.UpdateAvailable("1.0.0"));
+            Assert.False(ApplicationConstants.UpdateAvailable(latest.version));
+            Assert.True(ApplicationConstants.UpdateAvailable("1.1.0"));
         }
 
         [Fact]
@@ -284,6 +284,29 @@ namespace torvebex.Tests
             await _cloud.UploadDeviceCorrectionToCloud(offline);
             Assert.Equal(new[] { 1 }, uploaded);
             Assert.Equal(0.2, (await _cloud.GetDeviceCorrectionsForDevice(AllowedDevice, GprCalibration))!.protein_percentage_offset);
+        }
+
+        [Fact]
+        public async Task TheSyncedIbaGlutenOffsetReachesTheSessionsWetGluten()
+        {
+            await SignIn();
+            await _cloud.UploadDeviceCorrectionToCloud(new DeviceCorrectionResult
+            {
+                protein_percentage_slope = 1, moisture_percentage_slope = 1, oil_percentage_slope = 1, gluten_iso_offset = 1.0, created_at = DateTime.UtcNow
+            }, AllowedDevice, SbcCalibration);
+            var data = TestEnvironment.NewDataService();
+
+            // As DataSync.SyncDevice stores the combined corrections, and the measure screen reads the session's
+            var combined = (await _cloud.GetCombinedDeviceCorrectionsForDevice(AllowedDevice))!;
+            data.SaveDeviceCorrections(AllowedDevice, combined);
+            var correction = data.GetDeviceCorrection(combined.Single(c => c.calibration == SbcCalibration).device_correction);
+
+            AppSettings.Instance.ShowAdditionalResults = true;
+            var samples = new List<Measurement> { new() { ProteinPercentage = 12, MoisturePercentage = 14, IsOutlier = 0 } };
+            var withOffset = AdditionalResult.CreateAdditionalResults(AppSettings.Instance, SbcCalibration, samples, correction, null)[0].Mean;
+            var without = AdditionalResult.CreateAdditionalResults(AppSettings.Instance, SbcCalibration, samples, null, null)[0].Mean;
+            Assert.Equal(without + 1.0, withOffset);
+            Assert.Empty(data.GetOfflineDeviceCorrections());
         }
     }
 }

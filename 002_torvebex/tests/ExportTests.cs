@@ -56,6 +56,25 @@ namespace torvebex.Tests
         }
 
         [Fact]
+        public void CsvAutoExportAppendsEachSessionToTheChosenFileWithOneHeader()
+        {
+            var (data, settings, sessions) = StoreTwoSessions();
+            var path = Path.Combine(TestEnvironment.Home, "auto.csv");
+            File.WriteAllText(path, "");
+
+            foreach (var session in sessions)
+            {
+                CsvCreator.WriteMeasurementsToCsv([session], path, settings, data.GetHideOilCalibrationMap(), GlutenIsoMeans(data, settings, [session]), append: true).Wait();
+            }
+
+            var lines = File.ReadAllLines(path);
+            Assert.Equal(3, lines.Length);
+            Assert.StartsWith(Resources.CSVTitleMeasuredAt + ",", lines[0]);
+            Assert.StartsWith(sessions[0].DisplayStartedAt + ",", lines[1]);
+            Assert.StartsWith(sessions[1].DisplayStartedAt + ",", lines[2]);
+        }
+
+        [Fact]
         public void ASessionWithNoMeasurementsIsExportedWithEmptyValues()
         {
             var data = TestEnvironment.NewDataService();

@@ -153,6 +153,7 @@ namespace torvebex.Cloud
                 throw new CloudErrorException("Failed to get combined corrections for device");
             }
             _dataService.SaveCombinedDeviceCorrections(device.SerialNumber, deviceCorrections);
+            _dataService.SaveDeviceCorrections(device.SerialNumber, deviceCorrections);
             await SyncDeviceConfiguration(device.SerialNumber);
         }
 

@@ -1135,6 +1135,38 @@ namespace torvebex.Database
         }
 
         /// <summary>
+        /// Stores the device correction that each synced combined correction names (its user offsets and
+        /// slopes and both gluten offsets) as a row already in the cloud, replacing an earlier copy.
+        /// </summary>
+        public void SaveDeviceCorrections(int serialNumber, List<CombinedCorrectionsResult> corrections)
+        {
+            var rows = corrections.Where(c => c.device_correction != null).Select(c => new DeviceCorrection
+            {
+                Uuid = c.device_correction, Calibration = c.calibration, SerialNumber = serialNumber, CreatedAt = "",
+                Type = DeviceCorrectionType.User.ToString(), IsInCloud = 1,
+                ProteinPercentageOffset = c.user_protein_percentage_offset ?? 0, ProteinPercentageSlope = c.user_protein_percentage_slope ?? 1,
+                MoisturePercentageOffset = c.user_moisture_percentage_offset ?? 0, MoisturePercentageSlope = c.user_moisture_percentage_slope ?? 1,
+                OilPercentageOffset = c.user_oil_percentage_offset ?? 0, OilPercentageSlope = c.user_oil_percentage_slope ?? 1,
+                ProteinMgSlope = 1, MoistureMgSlope = 1, CarbohydrateMgSlope = 1, OilMgSlope = 1,
+                GlutenIsoOffset = c.gluten_iso_offset, GlutenGostOffset = c.gluten_gost_offset
+            }).ToList();
+            using (var conn = Connection)
+            {
+                conn.Open();
+                const string sql = @"DELETE FROM DeviceCorrection WHERE uuid = @Uuid;
+                    INSERT INTO DeviceCorrection (uuid, calibration, created_at, protein_percentage_offset, moisture_percentage_offset,
+                        oil_percentage_offset, serial_number, type, protein_mg_offset, protein_mg_slope, protein_percentage_slope,
+                        moisture_mg_offset, moisture_mg_slope, moisture_percentage_slope, carbohydrate_mg_offset, carbohydrate_mg_slope,
+                        oil_mg_offset, oil_mg_slope, oil_percentage_slope, is_in_cloud, gluten_iso_offset, gluten_gost_offset)
+                    VALUES (@Uuid, @Calibration, @CreatedAt, @ProteinPercentageOffset, @MoisturePercentageOffset,
+                        @OilPercentageOffset, @SerialNumber, @Type, @ProteinMgOffset, @ProteinMgSlope, @ProteinPercentageSlope,
+                        @MoistureMgOffset, @MoistureMgSlope, @MoisturePercentageSlope, @CarbohydrateMgOffset, @CarbohydrateMgSlope,
+                        @OilMgOffset, @OilMgSlope, @OilPercentageSlope, @IsInCloud, @GlutenIsoOffset, @GlutenGostOffset)";
+                conn.Execute(sql, rows);
+            }
+        }
+
+        /// <summary>
         /// Clears device table in database
         /// </summary>
         public void ClearDevices()

@@ -28,6 +28,7 @@ namespace torvebex.Database
         /// The corrections list may be null, so this method receives the cloud result unchecked.
         /// </summary>
         void SaveCombinedDeviceCorrections(int serialNumber, List<CombinedCorrectionsResult>? restResponse);
+        void SaveDeviceCorrections(int serialNumber, List<CombinedCorrectionsResult> corrections);
         void SaveDeviceConfiguration(DeviceConfiguration? cloudDeviceConfiguration, int serialNumber);
     }
 }

@@ -570,6 +570,8 @@ namespace torvebex.ViewModels
                 BrivoVel.ShowErrorStatic(errorMessage, Resources.Error);
             }
 
+            // Uploads that other screens start later are not part of this progress
+            _totalItemsToUpload = 0;
             IsLoading = false;
         }
 

@@ -385,6 +385,8 @@ public class MeasureViewModel : Screen,
         catch (ReferenceMeasurementException e)
         {
             _logger.LogError($"Reference measurement failed: {e.Message}");
+            // No sample was taken: this turns the lamp off and resets the coordinator.
+            await Task.Run(() => _measurementCoordinator.EndMeasurement(0, ""));
             BrivoVel.ShowErrorStatic(e.Message, Resources.Error);
         }
         catch (SensorException e)
@@ -628,7 +630,7 @@ public class MeasureViewModel : Screen,
         try
         {
             await CsvCreator.WriteMeasurementsToCsv([session], _settings.CsvFilePath, _settings,
-                _dataService.GetHideOilCalibrationMap(), glutenIsoMeanMap);
+                _dataService.GetHideOilCalibrationMap(), glutenIsoMeanMap, append: true);
         }
         catch (IOException e)
         {

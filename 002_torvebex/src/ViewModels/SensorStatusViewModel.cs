@@ -441,6 +441,10 @@ namespace torvebex.ViewModels
             {
                 await SensorUpdateComplete();
             }
+            else
+            {
+                await _eventAggregator.PublishOnCurrentThreadAsync(new SensorUpdateStatusMessage(UpdateStatus.Failed));
+            }
         }
 
         /// <summary>
