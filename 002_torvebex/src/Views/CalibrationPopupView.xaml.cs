@@ -1,8 +1,8 @@
-using System.Windows.Controls;
+using System.Windows;
 
 namespace torvebex.Views
 {
-    public partial class CalibrationPopupView : UserControl
+    public partial class CalibrationPopupView : Window
     {
         public CalibrationPopupView()
         {
