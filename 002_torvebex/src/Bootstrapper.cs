@@ -41,16 +41,17 @@ namespace torvebex
             string version = ApplicationConstants.GetSoftwareVersion();
             try
             {
-            SentrySdk.Init(o =>
-            {
-                o.Dsn = "<SENTRY_DSN>";
-                o.Debug = false;
-                o.TracesSampleRate = 1.0;
-                o.MaxBreadcrumbs = 50; // Set a higher limit for more detailed breadcrumbs
-                o.Release = version;
-            });
+                SentrySdk.Init(o =>
+                {
+                    o.Dsn = "<SENTRY_DSN>";
+                    o.Debug = false;
+                    o.TracesSampleRate = 1.0;
+                    o.MaxBreadcrumbs = 50; // Set a higher limit for more detailed breadcrumbs
+                    o.Release = version;
+                });
             }
-            // Without the hidden DSN written in, Sentry refuses the placeholder: the start goes on without crash reports.
+            // Crash reporting stays off until a Sentry DSN is filled in: with no DSN filled in, Sentry
+            // refuses the placeholder, and the start logs that and goes on.
             catch (UriFormatException e)
             {
                 LoggerService.Instance.LogError(e);

@@ -46,7 +46,8 @@ namespace torvebex.Database
         public string SensorIpAddress { get => Get("192.168.4.190"); set => Set(value); }
 
         /// <summary>
-        /// Base address of the cloud (CloudService); tests point it at a stand-in on 127.0.0.1.
+        /// Base address of the cloud (CloudService): the staging or the production address unless the
+        /// settings hold another one.
         /// </summary>
         public string CloudBaseUrl { get => Get(ApplicationConstants.USE_STAGING ? StagingCloudUrl : CloudUrl); set => Set(value); }
         private const string CloudUrl = "https://api.example/";

@@ -4,8 +4,7 @@ using System.Windows.Media;
 namespace torvebex.Utils
 {
     /// <summary>
-    /// The colours of the compounds in charts and reports, and of warnings. Uses WPF (Brush): not
-    /// linked into the test project.
+    /// The colours of the compounds in charts and reports, and of warnings (WPF brush).
     /// </summary>
     public static class ThemeColor
     {
