@@ -175,6 +175,9 @@ namespace torvebex.Views
 
         private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            // The key handlers only hear keys while focus is inside the page (Focusable in the XAML).
+            if (IsVisible)
+                Focus();
         }
     }
 }
