@@ -174,11 +174,14 @@ namespace torvebex.Tests
             coordinator.SetSettings(gpr, false);
             var ready = false;
             coordinator.StartMeasuring(() => ready = true);
-            // The synced calibration's limits take the stand-in analyser's grain: the sample has a result
+            // The synced calibration's limits take the stand-in analyser's grain: the sample has a result.
+            // The grain differs from sample to sample in a way the GPR model sees: its results spread.
             var sample = coordinator.TakeSampleMeasurement(false);
+            var fourth = Enumerable.Range(0, 3).Select(_ => coordinator.TakeSampleMeasurement(false)).Last();
             coordinator.DisconnectSensor();
             Assert.True(ready);
             Assert.NotNull(sample.Item1);
+            Assert.True(fourth.Item2.ProteinStdDev > 0.005, $"protein spread {fourth.Item2.ProteinStdDev}");
         }
 
         [Fact]

@@ -54,10 +54,12 @@ static double lamp_light(int pixel)
     return 30000.0 * (0.6 + 0.4 * sin(M_PI * (pixel + 0.5) / PIXELS));
 }
 
-/* Absorbance of the grain in the light path; the grain shifts a little from scan to scan. */
-static double grain_absorbance(int pixel, double shift)
+/* Absorbance of the grain in the light path. As sub-samples of real grain do, the grain of each scan differs
+ * a little in level (shift) and in the shape of its band: its depth and its position (move). */
+static double grain_absorbance(int pixel, double shift, double depth, double move)
 {
-    return 0.5 + 0.25 * cos(2.0 * M_PI * pixel / PIXELS) + 0.1 * pixel / PIXELS + shift;
+    double x = 2.0 * M_PI * pixel / PIXELS;
+    return 0.5 + (0.25 + depth) * cos(x) + move * sin(x) + 0.1 * pixel / PIXELS + shift;
 }
 
 static int open_link(void)
@@ -135,14 +137,14 @@ int bt_api_get_scans(double *scans, uint32_t number_of_scans)
         return 1;
     for (uint32_t s = 0; s < number_of_scans; s++)
     {
-        double shift = 0.03 * noise();
+        double shift = 0.03 * noise(), depth = 0.2 * noise(), move = 0.25 * noise();
         for (int p = 0; p < PIXELS; p++)
         {
             double value = dark_level();
             if (lamp_on)
             {
                 double light = lamp_light(p) * (1.0 + 0.001 * noise());
-                value += lit_reads == 0 ? light : light * pow(10.0, -grain_absorbance(p, shift));
+                value += lit_reads == 0 ? light : light * pow(10.0, -grain_absorbance(p, shift, depth, move));
             }
             scans[s * PIXELS + p] = value;
         }
