@@ -135,7 +135,7 @@ namespace torvebex
                 .Singleton<IEventAggregator, EventAggregator>()
                 .Singleton<ILoggerService, LoggerService>()
                 .Singleton<DataService>()
-                .Singleton<IDataService, DataService>()
+                .Handler<IDataService>(container => container.GetInstance<DataService>())
                 .Singleton<CloudService>()
                 .Instance<ICloudService>(_container.GetInstance<CloudService>())
                 .Singleton<DataSync>()

@@ -32,7 +32,12 @@ namespace torvebex.Cloud
         private async Task SyncCalibrations(IProgress<(string Message, double Progress)> progress)
         {
             _logger.LogDebug("SyncCalibrations");
-            List<CloudCalibration> calibrations = await _cloudService.GetCalibrations();
+            List<CloudCalibration>? calibrations = await _cloudService.GetCalibrations();
+            if (calibrations == null)
+            {
+                _logger.LogError("Failed to get calibrations");
+                throw new CloudErrorException("Failed to get calibrations");
+            }
             int totalCalibrations = calibrations.Count;
             int processedCalibrations = 0;
             foreach (CloudCalibration cloudCalibration in calibrations)
@@ -46,8 +51,14 @@ namespace torvebex.Cloud
         private async Task SyncDevices(IProgress<(string Message, double Progress)> progress)
         {
             _logger.LogDebug("SyncDevices");
+            List<DeviceResponse>? accountDevices = await _cloudService.GetAccountDevices();
+            if (accountDevices == null)
+            {
+                _logger.LogError("Failed to get account devices");
+                throw new CloudErrorException("Failed to get account devices");
+            }
             _dataService.ClearDevices();
-            List<DeviceResponse> devices = FilterDevicesForSync(await _cloudService.GetAccountDevices());
+            List<DeviceResponse> devices = FilterDevicesForSync(accountDevices);
             int totalDevices = devices.Count;
             int processedDevices = 0;
             foreach (DeviceResponse cloudDevice in devices)
@@ -70,7 +81,8 @@ namespace torvebex.Cloud
 
         public async Task<string?> CheckAppUpdateAvailable()
         {
-            BenchtopUpdateResponse response = await _cloudService.GetLatestBenchTopVersion();
+            BenchtopUpdateResponse? response = await _cloudService.GetLatestBenchTopVersion();
+            if (response == null) return null;
             bool updateAvailable = ApplicationConstants.UpdateAvailable(response.version);
 
 

@@ -583,9 +583,10 @@ public class IBAViewModel : Screen
         SelectedDevice = device;
         var calibrationsForDevice = _dataService.GetCalibrationsForDevice(device?.SerialNumber);
         Calibrations = new ObservableCollection<Calibration>(calibrationsForDevice);
-        if (calibration != null)
-            calibration = Calibrations.FirstOrDefault(c => c.Uuid == calibration.Uuid) ?? calibrationsForDevice.FirstOrDefault();
-        SelectedIBACalibration = calibration;
+        calibration = Calibrations.FirstOrDefault(c => c.Uuid == calibration?.Uuid) ?? calibrationsForDevice.FirstOrDefault();
+        // The device's choice has already loaded its correction; load again only for another calibration.
+        if (calibration?.Uuid != SelectedIBACalibration?.Uuid)
+            SelectedIBACalibration = calibration;
     }
 
     public void OnLoaded()
@@ -705,9 +706,13 @@ public class IBAViewModel : Screen
         catch (CloudErrorException e)
         {
             _logger.LogError($"Cloud error: {e}");
-            IBASaveStatus = "";
-            IBAErrortatus = (Properties.Resources.IBASaveFailedMessage + e.Message);
-            Mouse.OverrideCursor = Cursors.Arrow;
+            // The device sync resumes off the UI thread, so the cursor is reset through the dispatcher.
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            {
+                IBASaveStatus = "";
+                IBAErrortatus = (Properties.Resources.IBASaveFailedMessage + e.Message);
+                Mouse.OverrideCursor = Cursors.Arrow;
+            });
         }
     }
 

@@ -116,8 +116,7 @@ namespace torvebex.ViewModels
 
                     if (updateMessageBox.ShowAndAwaitResult() == BrivoVelResult.Yes)
                     {
-                        // The loading state is never reset after the update starts, so the screen
-                        // stays busy.
+                        // The loading state stays while the update starts; the program then closes.
                         IsLoading = true;
                         LoadingText = Resources.AppUpdateDownloading;
                         await _dataSync.OnRequestStartApplicationUpdate(updateLink);
@@ -127,6 +126,8 @@ namespace torvebex.ViewModels
             catch (CloudErrorException excep)
             {
                 _logger.LogInfo("Error in app update check: " + excep.Message);
+                IsLoading = false;
+                LoadingText = "";
             }          
         }
 
@@ -179,41 +180,55 @@ namespace torvebex.ViewModels
             IsLoginButtonEnabled = false;
             IsLoading = true;
 
-            // ConfigureAwait(false) lets everything after this line run off the UI thread. From
-            // here on, UI work must go through the dispatcher.
-            var result = await _authService.Login(Email, Password).ConfigureAwait(false);
-
-            // Item1 is the success flag. On failure, Item2 is shown as the error text.
-            if (result.Item1)
+            try
             {
-                // The email is stored only after a successful sign-in.
-                _settings.UserEmail = Email;
-                // Progress captures the context of the thread that creates it. This may already be
-                // a pool thread, so ReportProgress is not guaranteed to run on the UI thread.
-                var progress = new Progress<(string, double)>(ReportProgress);
-                // The main window opens only after the whole sync has finished.
-                await _dataSync.SyncAll(progress).ConfigureAwait(false);
+                // ConfigureAwait(false) lets everything after this line run off the UI thread. From
+                // here on, UI work must go through the dispatcher.
+                var result = await _authService.Login(Email, Password).ConfigureAwait(false);
 
-                // Force UI work on the main thread
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                // Item1 is the success flag. On failure, Item2 is shown as the error text.
+                if (result.Item1)
                 {
-                    var mainViewModel = _container.GetInstance<MainViewModel>();
-                    await _windowManager.ShowWindowAsync(mainViewModel);
-                    await TryCloseAsync();
-                });
+                    // The email is stored only after a successful sign-in.
+                    _settings.UserEmail = Email;
+                    // Progress captures the context of the thread that creates it. This may already be
+                    // a pool thread, so ReportProgress is not guaranteed to run on the UI thread.
+                    var progress = new Progress<(string, double)>(ReportProgress);
+                    // The main window opens only after the whole sync has finished.
+                    await _dataSync.SyncAll(progress).ConfigureAwait(false);
+
+                    // Force UI work on the main thread
+                    await Application.Current.Dispatcher.InvokeAsync(async () =>
+                    {
+                        var mainViewModel = _container.GetInstance<MainViewModel>();
+                        await _windowManager.ShowWindowAsync(mainViewModel);
+                        await TryCloseAsync();
+                    });
+                }
+                else
+                {
+                    // The failure path resets the loading state and text and re-enables the button, so
+                    // the user can try again.
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        BrivoVel.ShowErrorStatic(result.Item2, Resources.ErrorLogin, true);
+                        IsLoading = false;
+                        LoadingText = ""; ;
+                        IsLoginButtonEnabled = true;
+                    });
+
+                }
             }
-            else
+            catch (Exception e)
             {
-                // The failure path resets the loading state and text and re-enables the button, so
-                // the user can try again.
+                _logger.LogError("Login or sync failed: " + e.Message);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    BrivoVel.ShowErrorStatic(result.Item2, Resources.ErrorLogin, true);
+                    BrivoVel.ShowErrorStatic(e.Message, Resources.ErrorLogin, true);
                     IsLoading = false;
-                    LoadingText = ""; ;
+                    LoadingText = "";
                     IsLoginButtonEnabled = true;
                 });
-
             }
         }
 

@@ -45,7 +45,9 @@ namespace torvebex.Views
             // Initialize the lastClickedButton
             lastClickedButton = ShowLineChart;
 
-            // Make the bottom line of the default button visible
+            // Make the bottom line of the default button visible; its template is applied first,
+            // since layout has not run yet
+            lastClickedButton.ApplyTemplate();
             var underline = lastClickedButton.Template.FindName("underline", lastClickedButton) as System.Windows.Shapes.Rectangle;
             // FindName returns null when the template has no element named "underline", and then
             // no underline is shown.
