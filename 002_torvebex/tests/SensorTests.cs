@@ -120,6 +120,43 @@ namespace torvebex.Tests
         }
 
         [Fact]
+        public void ASessionEndingOnANaNResultLeavesNoSamplesToTheNext()
+        {
+            var (coordinator, _) = Connect();
+            var settings = Settings(TestEnvironment.NewDataService(), SbcUuid);
+            settings.calibrationVectors.oil_mg_offset = double.NaN;
+            coordinator.SetSettings(settings, false);
+            coordinator.StartMeasuring(() => { });
+            coordinator.TakeSampleMeasurement(false);
+            Assert.Throws<SensorException>(() => coordinator.EndMeasurement(1, "nan"));
+
+            coordinator.StartMeasuring(() => { });
+            Assert.Empty(coordinator.EndMeasurement(2, "next").Item1);
+        }
+
+        [Fact]
+        public void LaterSettingsWithMoreSlotsThanTheFirstMeasureIntoTheAddedSlots()
+        {
+            var (coordinator, _) = Connect();
+            var data = TestEnvironment.NewDataService();
+            coordinator.SetSettings(Settings(data, SbcUuid, configuration => configuration.benchtop_math_module_input_size = 1), false);
+            coordinator.SetSettings(Settings(data, SbcUuid, configuration => configuration.benchtop_math_module_input_size = 2), false);
+            coordinator.StartMeasuring(() => { });
+
+            coordinator.TakeSampleMeasurement(false);
+            Assert.NotNull(coordinator.TakeSampleMeasurement(false).Item1);
+            Store(data, coordinator, SbcUuid, 2);
+        }
+
+        [Fact]
+        public void AMatrixListKeepsEveryValueOfItsInnerArrays()
+        {
+            var pointer = MUtils.CreateDoubleMatrixListPointer(new[] { new[] { new[] { 1.0, 2, 3 }, new[] { 4.0, 5, 6 } } }, 1, 2);
+            Assert.Equal(new[] { 1.0, 2, 3, 4, 5, 6 }, MUtils.ReadDoubleVector(pointer, 6));
+            MUtils.Free(ref pointer);
+        }
+
+        [Fact]
         public void SamplesOverTheCompoundLimitsAreLeftOutUnlessInDiagnosticsMode()
         {
             var (coordinator, _) = Connect();

@@ -148,14 +148,14 @@ public class MUtils
     // Create double matrix list pointer
     public static IntPtr CreateDoubleMatrixListPointer(double[][][] matrix, int rows, int cols)
     {
-        // The third dimension is taken from matrix.Length itself, so a null matrix throws here and
-        // the depth always equals the outer count.
-        var ptr = Marshal.AllocHGlobal(rows * cols * matrix.Length * 8);
+        // The third dimension is the longest innermost array, so a null matrix throws here.
+        var depth = matrix.SelectMany(row => row).Max(values => (int?)values.Length) ?? 0;
+        var ptr = Marshal.AllocHGlobal(rows * cols * depth * 8);
         for (var i = 0; i < rows; i++)
         {
             for (var j = 0; j < cols; j++)
             {
-                for (var k = 0; k < matrix.Length; k++)
+                for (var k = 0; k < depth; k++)
                 {
                     // Indexes missing from a jagged input are written as 0.0 instead of throwing,
                     // so short rows are zero-padded.
@@ -163,7 +163,7 @@ public class MUtils
                     var bytes = BitConverter.GetBytes(value);
                     // Layout is [row][col][depth]; with cols = 2 and depth 3, element (1, 0, 2) is
                     // at byte (1*2*3 + 0*3 + 2) * 8 = 64.
-                    Marshal.Copy(bytes, 0, ptr + (i * cols * matrix.Length + j * matrix.Length + k) * 8, 8);
+                    Marshal.Copy(bytes, 0, ptr + (i * cols * depth + j * depth + k) * 8, 8);
                 }
             }
         }

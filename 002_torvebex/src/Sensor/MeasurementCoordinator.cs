@@ -22,7 +22,7 @@ namespace torvebex.Sensor
         private Math_error_limits _math_error_limits;
         /// <summary>
         /// Set after the first SetSettings. Later calls update the structs instead of reallocating
-        /// them.
+        /// them, unless they carry more input slots than the arrays hold.
         /// </summary>
         bool _structs_set = false;
         /// <summary>
@@ -159,9 +159,9 @@ namespace torvebex.Sensor
         // parameter newSettings (from server/API)
         public void SetSettings(MeasurementSettings newSettings, bool diagnosticsMode)
         {
-            // The first call sizes all arrays from this settings' deviceConfiguration. Later calls
-            // only refresh their contents, so the sizes and n_compounds from the first settings
-            // stay in use.
+            // The first call, and a later one with more input slots than the arrays hold, sizes all
+            // arrays from this settings' deviceConfiguration. Other calls only refresh their
+            // contents, so the sizes and n_compounds from the sizing settings stay in use.
             _logger.LogInfo("SetSettings");
             settings = newSettings;
             _diagnosticsMode = diagnosticsMode;
@@ -183,7 +183,7 @@ namespace torvebex.Sensor
                 _scans.Clear();
                 AutoStopTriggered = 0;
 
-                if (_structs_set == false) // Init for the first time
+                if (_structs_set == false || _math_inputs.Length < settings.deviceConfiguration.benchtop_math_module_input_size) // Init for the first time or for more slots
                 {
                     InitStructs();
                     _structs_set = true;
@@ -208,6 +208,7 @@ namespace torvebex.Sensor
             _math_inputs = new Math_input[settings.deviceConfiguration.benchtop_math_module_input_size];
             _math_outputs = new Math_output[settings.deviceConfiguration.benchtop_math_module_input_size];
             _compounds = new Compound[settings.deviceConfiguration.n_compounds];
+            _compoundStructsSet = false;
             _compound_limits = new Compound_limit[settings.deviceConfiguration.n_compounds];
             _math_benchtop_output = new Math_benchtop_output(settings.deviceConfiguration.n_compounds);
 
@@ -899,10 +900,16 @@ namespace torvebex.Sensor
                 var percentages = MUtils.ReadDoubleVector(output1.percentages, 4);
                 var mgs = MUtils.ReadDoubleVector(output1.mg, 4);
                 var isOutlier = MUtils.ReadByte(output1.is_outlier);
-                // A NaN in the final percentages or mg values aborts the whole call, before the
-                // reset below.
+                // A NaN in the final percentages or mg values aborts the whole call, after the
+                // same reset as below.
                 if (percentages.Any(double.IsNaN) || mgs.Any(double.IsNaN))
                 {
+                    currentMeasurementIndex = 0;
+                    _measurement_times.Clear();
+                    _sensor_values.Clear();
+                    _scans.Clear();
+                    AutoStopTriggered = 0;
+                    _debugErrorString = "";
                     throw new SensorException(Properties.Resources.ErrorUnexpected);
                 }
 

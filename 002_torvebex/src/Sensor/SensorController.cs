@@ -239,6 +239,10 @@ namespace torvebex.Sensor
                 Array.Copy(binFileBytes, bytesTransfered, sensorPayload, 0, bytesToSend);
 
                 int bootloaderResult = bt_api_send_firmware_bytes(sensorPayload, bytesToSend);
+                if (bootloaderResult != 0)
+                {
+                    throw new SensorException("Error in the sensor update");
+                }
 
                 bytesLeft -= bytesToSend;
                 bytesTransfered += bytesToSend;
