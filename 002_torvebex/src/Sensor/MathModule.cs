@@ -304,14 +304,14 @@ public abstract class MathModule
 
         /// <summary>
         /// The wavelength vectors are written in place into the existing buffers. The calibration
-        /// type, however, gets a freshly created string pointer.
+        /// type gets a fresh string pointer, and the previous one is freed.
         /// </summary>
         public void SetupForCalibration(double[] wavelength_axis_vector, double[] wavelength_axis_vector_mother, IntPtr gprCalibration, string calibrationType)
         {
             MUtils.SetVectorData(ref this.wavelength_axis_vector, wavelength_axis_vector);
             MUtils.SetVectorData(ref this.wavelength_axis_vector_mother, wavelength_axis_vector_mother);
             this.gpr_calibration = gprCalibration;
-            this.calibration_type = MUtils.CreateStringPointer(calibrationType);
+            MUtils.SetStringData(ref this.calibration_type, calibrationType);
         }
     };
 
@@ -549,19 +549,6 @@ public abstract class MathModule
             this.kernel_temp_low = MUtils.CreateDoublePointer(kernel_temp_low);
             this.kernel_temp_high = MUtils.CreateDoublePointer(kernel_temp_high);
             this.kernel_temp_delta = MUtils.CreateDoublePointer(kernel_temp_delta);
-
-            diff_to_ref_max = MUtils.CreateDoublePointer(conf.diff_to_ref_max);
-            diff_to_mean_max = MUtils.CreateDoublePointer(conf.diff_to_mean_max);
-            cos_to_ref_max = MUtils.CreateDoublePointer(conf.cos_to_ref_max);
-            cos_to_mean_max = MUtils.CreateDoublePointer(conf.cos_to_mean_max);
-
-            total_mg_blockage = MUtils.CreateDoublePointer(conf.total_mg_blockage);
-            reliability_min = MUtils.CreateDoublePointer(conf.reliability_min);
-            lamp_voltage_min = MUtils.CreateDoublePointer(conf.lamp_voltage_min);
-            lamp_voltage_max = MUtils.CreateDoublePointer(conf.lamp_voltage_max);
-            lamp_voltage_diff = MUtils.CreateDoublePointer(conf.lamp_voltage_diff);
-            lamp_current_min = MUtils.CreateDoublePointer(conf.lamp_current_min);
-            lamp_current_max = MUtils.CreateDoublePointer(conf.lamp_current_max);
 
             diff_to_ref_max = MUtils.CreateDoublePointer(conf.diff_to_ref_max);
             diff_to_mean_max = MUtils.CreateDoublePointer(conf.diff_to_mean_max);

@@ -363,6 +363,9 @@ namespace torvebex.Sensor
                 Marshal.StructureToPtr(_gpr_calibration, gprPtr, false);
             }
 
+            // Every input holds the same block, which the loop below replaces, so it is freed once
+            // here.
+            Marshal.FreeHGlobal(_math_inputs[0].gpr_calibration);
             for (var i = 0; i < settings.deviceConfiguration.benchtop_math_module_input_size; i++)
             {
                 // A missing calibration type is treated as "sbc". The comparison is done in lower

@@ -198,7 +198,7 @@ namespace torvebex.Sensor
 
         public bool CanTheSensorBePinged(string ip_address)
         {
-            Ping pingSender = new();
+            using Ping pingSender = new();
             // Send throws rather than returning a status for some errors, such as an unresolvable
             // address. Those exceptions propagate out of Connect.
             PingReply reply = pingSender.Send(ip_address, 2000);
@@ -272,7 +272,7 @@ namespace torvebex.Sensor
                 logger.LogDebug("sensor init: " + sensor_init_status.ToString());
 
                 fail_count++;
-                if (fail_count > 2)
+                if (sensor_init_status != 0 && fail_count > 2)
                 {
                     logger.LogDebug("sensor init failed");
                     throw new SensorException("sensor init failed");
@@ -361,8 +361,8 @@ namespace torvebex.Sensor
             int scansStatus = -1;
             var scans = Array.Empty<double[]>();
             int trycount = 0;
-            // Retries are bounded. Once the count passes five the method returns null, so callers
-            // must handle a null measurement.
+            // Retries are bounded. When the sixth read fails too the method returns null, so
+            // callers must handle a null measurement.
             while (scansStatus != 0)
             {
                 var (tmpScansStatus, tmpMeasurements) = ReadScans(n_scans, pixel_dimension);
@@ -370,7 +370,7 @@ namespace torvebex.Sensor
                 scans = tmpMeasurements!;
 
                 trycount++;
-                if (trycount > 5)
+                if (scansStatus != 0 && trycount > 5)
                 {
                     return null;
                 }
@@ -389,7 +389,7 @@ namespace torvebex.Sensor
                 adc = tmpAdc;
 
                 trycount++;
-                if (trycount > 5)
+                if (adcStatus != 0 && trycount > 5)
                 {
                     return null;
                 }
