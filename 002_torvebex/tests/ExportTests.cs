@@ -40,6 +40,20 @@ namespace torvebex.Tests
         }
 
         [Fact]
+        public void ExcelExportLeavesMissingNumbersAsEmptyCells()
+        {
+            var (data, settings, sessions) = StoreTwoSessions();
+            var path = Path.Combine(TestEnvironment.Home, "missing.xlsx");
+
+            ExcelFileCreator.WriteMeasurementsToExcel(sessions, path, settings, data.GetHideOilCalibrationMap(), GlutenIsoMeans(data, settings, sessions));
+
+            // The hidden oil columns and the missing gluten ISO mean of the first session
+            using var document = SpreadsheetDocument.Open(path, false);
+            var hidden = document.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Row>().ElementAt(1).Elements<Cell>().ToList();
+            Assert.All(hidden.Skip(10).Take(4), cell => Assert.Null(cell.CellValue));
+        }
+
+        [Fact]
         public void CsvExportOfTwoSessionsHasTheExcelColumnsAndRules()
         {
             var (data, settings, sessions) = StoreTwoSessions();

@@ -431,12 +431,14 @@ namespace torvebex.Utils
                 case 3: // 1-decimal numeric
                     cell.StyleIndex = 2;
                     // Numeric cells store the text as given, so it must already be in invariant,
-                    // dot-decimal form.
+                    // dot-decimal form. An empty text leaves the cell empty, with no value.
+                    if (text.Length == 0) break;
                     cell.DataType = CellValues.Number;
                     cell.CellValue = new CellValue(text);
                     break;
                 case 4: // 2-decimal numeric
                     cell.StyleIndex = 3;
+                    if (text.Length == 0) break;
                     cell.DataType = CellValues.Number;
                     cell.CellValue = new CellValue(text);
                     break;
