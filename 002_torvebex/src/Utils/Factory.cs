@@ -95,8 +95,9 @@ public class Factory
                 int step = (int)Math.Ceiling((double)totalBins / MaxLabels);
                 int labelIndex = 0;
                 // Walks every step between min and max, including empty bins, so label count can
-                // exceed the number of dictionary keys.
-                for (double start = min; start <= max; start += binSize)
+                // exceed the number of dictionary keys. Half a bin of slack keeps the max bin when
+                // repeated addition drifts above it.
+                for (double start = min; start <= max + binSize / 2; start += binSize)
                 {
                     if (labelIndex % step == 0)
                     {
@@ -116,7 +117,7 @@ public class Factory
             else
             {
                 // Create labels for all bins
-                for (double start = min; start <= max; start += binSize)
+                for (double start = min; start <= max + binSize / 2; start += binSize)
                 {
                     string lower = $"{start:N1}";
                     string upper = $"{(start + binSize):N1}";
@@ -185,13 +186,17 @@ public class Factory
 
     public static ISeries[] CreateHistogram(Dictionary<double, int> bins, string name, SolidColorPaint fillColor, double binSize)
     {
+        // One column per bin from the lowest key to the highest, empty bins included, in the order
+        // of the labels of CreateHistogramXAxis.
+        double min = bins.Count > 0 ? bins.Keys.Min() : 0;
+        int count = bins.Count > 0 ? (int)Math.Round((bins.Keys.Max() - min) / binSize) + 1 : 0;
         return new ISeries[]
         {
             new ColumnSeries<double>
             {
                 Name = name,
                 Values = new ObservableCollection<double>(
-                    bins.Select(kv => (double)kv.Value) // Only the counts
+                    Enumerable.Range(0, count).Select(i => (double)bins.GetValueOrDefault(Math.Round(min + i * binSize, 1))) // Only the counts, 0 for an empty bin
                 ),
                 Padding = 5,
                 Fill = fillColor,

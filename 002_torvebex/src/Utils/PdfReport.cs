@@ -500,10 +500,11 @@ namespace torvebex.Utils
                 chart.XAxis.Title.Caption = Resources.Oil;
             }
 
-            // Values are grouped into bins of the configured size. Each bin count becomes one
-            // column, and the axis labels come from the first axis built for the same bins.
+            // Values are grouped into bins of the configured size. The columns come from the
+            // histogram series (one per bin, empty bins included), and the axis labels from the
+            // first axis built for the same bins.
             var bins = Factory.CreateHistogramBins(values, AppSettings.Instance.BinSize);
-            var values2 = new ObservableCollection<double>(bins.Select(kv => (double)kv.Value));
+            var values2 = new ObservableCollection<double>(Factory.CreateHistogram(bins, "", null, AppSettings.Instance.BinSize)[0].Values!.Cast<double>());
             var loelao = Factory.CreateHistogramXAxis(bins, AppSettings.Instance.BinSize);
             var labels = loelao[0].Labels;
             for (int i = 0; i < values2.Count; i++)
