@@ -1,6 +1,6 @@
 // Stand-in for MigraDoc.Rendering of PDFsharp-MigraDoc (served only under the AGPL): a DocumentRenderer that
 // lays paragraphs, table rows and column charts out on A4 pages and draws them with PDFsharp's XGraphics,
-// and the extension XUnit.ToUnit().
+// its FormattedDocument's page count, and the extension XUnit.ToUnit().
 using System.Text;
 using MigraDoc.DocumentObjectModel;
 using MigraDoc.DocumentObjectModel.Shapes;
@@ -69,6 +69,11 @@ namespace MigraDoc.Rendering
                 }
             }
         }
+
+        /// <summary>
+        /// The prepared layout, with the number of pages PrepareDocument laid out.
+        /// </summary>
+        public FormattedDocument FormattedDocument => new(_pages.Count);
 
         /// <summary>
         /// Draws page pageNumber (counted from 1) of the prepared layout.
@@ -417,6 +422,11 @@ namespace MigraDoc.Rendering
             }
             return 10 * magnitude;
         }
+    }
+
+    public class FormattedDocument(int pageCount)
+    {
+        public int PageCount { get; } = pageCount;
     }
 }
 

@@ -162,7 +162,8 @@ namespace torvebex.Utils
                 printStopWatch.Stop();
 
                 Mouse.OverrideCursor = Cursors.Arrow;
-                BrivoVel.ShowNotificationStatic(string.Format(Resources.PDFFilePrinted, printerSettings.PrinterName), Resources.SuccessTitle);
+                // A failed or timed-out print has already shown its error box.
+                if (isPrinted) BrivoVel.ShowNotificationStatic(string.Format(Resources.PDFFilePrinted, printerSettings.PrinterName), Resources.SuccessTitle);
             }
         }
 
@@ -226,8 +227,8 @@ namespace torvebex.Utils
             ComposeMeasurementDataTable(migraDocDocument, migraDocSection);
             ComposeSessionDataTable(migraDocDocument, migraDocSection);
 
-            // Everything before this break renders on page 1 and the charts on page 2. The
-            // two-page layout in BuildPdfDocument depends on the charts fitting on one page.
+            // The charts start on a new page after the tables; each page of the layout is
+            // rendered onto a PdfSharp page of its own below.
             migraDocSection.AddPageBreak();
 
             ComposeChart(migraDocSection, pdfSharpPage, "protein", true);
@@ -271,6 +272,19 @@ namespace torvebex.Utils
             // RenderPage counts from 1.
             documentRenderer.RenderPage(gfxPage1, 1);
             documentRenderer.RenderPage(gfxPage2, 2);
+
+            // Tables that overflow page 1 push the charts further on: each further layout page gets
+            // a watermarked PdfSharp page of its own.
+            for (int pageNumber = 3; pageNumber <= documentRenderer.FormattedDocument.PageCount; pageNumber++)
+            {
+                PdfPage pdfSharpPageN = pdfSharpDocument.AddPage();
+                pdfSharpPageN.Orientation = PdfSharp.PageOrientation.Portrait;
+                pdfSharpPageN.Width = A4_WIDTH;
+                pdfSharpPageN.Height = A4_HEIGHT;
+                XGraphics gfxPageN = XGraphics.FromPdfPage(pdfSharpPageN);
+                ComposePdfSharpWatermark(pdfSharpPageN, gfxPageN);
+                documentRenderer.RenderPage(gfxPageN, pageNumber);
+            }
         }
 
         void ComposeMeasurementDataTable(Document migraDocDocument, Section migraDocSection)
@@ -566,7 +580,7 @@ namespace torvebex.Utils
 
             // The image is placed a sixth of the way across and an eighth of the way down the
             // page: about 99.2 pt and 105.2 pt on A4.
-            gfx.DrawImage(jpg, page.Width.Point / 6, page.Height.Point / 8, jpg.Size.Height * 2.2, jpg.Size.Width * 2.2);
+            gfx.DrawImage(jpg, page.Width.Point / 6, page.Height.Point / 8, jpg.Size.Width * 2.2, jpg.Size.Height * 2.2);
         }
 
         static void ComposePdfHeader(Section migraDocSection)
