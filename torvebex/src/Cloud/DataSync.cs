@@ -123,7 +123,7 @@ namespace torvebex.Cloud
                 _logger.LogError($"Failed to download update: {response.StatusCode}");
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    BrivoVel.ShowNotificationStatic(Properties.Resources.UpdateDownloadFailed, Properties.Resources.UnexpectedError, true);
+                    CustomMessageBox.ShowNotificationStatic(Properties.Resources.UpdateDownloadFailed, Properties.Resources.UnexpectedError, true);
                 });
             }
         }
@@ -237,7 +237,7 @@ namespace torvebex.Cloud
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    BrivoVel.ShowErrorStatic(ex.Message, Properties.Resources.Error, true);
+                    CustomMessageBox.ShowErrorStatic(ex.Message, Properties.Resources.Error, true);
                 });
             }
             finally

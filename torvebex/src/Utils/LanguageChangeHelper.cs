@@ -16,12 +16,12 @@ namespace torvebex.Utils
             // language, which is why a restart is offered.
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
 
-            var dialog = new BrivoVel();
+            var dialog = new CustomMessageBox();
             dialog.ConfigureYesNoStatic(
                 Properties.Resources.LanguageChangedMessage,
                 Properties.Resources.LanguageChangedTitle);
 
-            if (dialog.ShowAndAwaitResult() == BrivoVelResult.Yes)
+            if (dialog.ShowAndAwaitResult() == CustomMessageBoxResult.Yes)
             {
                 // Closing is optional; on No the new setting waits until the next start.
                 Application.Current.Shutdown();

@@ -53,9 +53,9 @@ namespace torvebex.Utils
 
         public void GeneratePdf(string filename)
         {
-            PdfDocument pdfSharpderDocument = new();
-            BuildPdfDocument(pdfSharpderDocument);
-            pdfSharpderDocument.Save(filename);
+            PdfDocument pdfSharpDocument = new();
+            BuildPdfDocument(pdfSharpDocument);
+            pdfSharpDocument.Save(filename);
             Process fileopener = new();
             fileopener.StartInfo.FileName = filename;
             // Shell execute is required to open the PDF with the viewer the system associates with
@@ -71,15 +71,15 @@ namespace torvebex.Utils
             // file is written.
             if (!printerSettings.IsDefaultPrinter)
             {
-                BrivoVel.ShowErrorStatic(Resources.NoDefaultPrinterSelected, Resources.ErrorPrintingPDFTitle);
+                CustomMessageBox.ShowErrorStatic(Resources.NoDefaultPrinterSelected, Resources.ErrorPrintingPDFTitle);
                 return;
             }
 
             Mouse.OverrideCursor = Cursors.Wait;
 
-            PdfDocument pdfSharpderDocument = new();
-            BuildPdfDocument(pdfSharpderDocument);
-            pdfSharpderDocument.Save(filePath);
+            PdfDocument pdfSharpDocument = new();
+            BuildPdfDocument(pdfSharpDocument);
+            pdfSharpDocument.Save(filePath);
 
             bool isPrinted = false;
             bool isInQueue = false;
@@ -129,7 +129,7 @@ namespace torvebex.Utils
                 // The cursor is switched back to the arrow while the message box is open, then set
                 // to wait again for the file-release wait in finally.
                 Mouse.OverrideCursor = Cursors.Arrow;
-                BrivoVel.ShowErrorStatic(Resources.ErrorPrintingPDFMessage, Resources.ErrorPrintingPDFTitle);
+                CustomMessageBox.ShowErrorStatic(Resources.ErrorPrintingPDFMessage, Resources.ErrorPrintingPDFTitle);
                 Mouse.OverrideCursor = Cursors.Wait;
             }
             finally
@@ -138,22 +138,22 @@ namespace torvebex.Utils
                 printStopWatch.Reset();
                 printStopWatch.Start();
 
-                bool quese = false;
-                FileInfo plik = new(filePath);
+                bool fileLockTimedOut = false;
+                FileInfo fileInfo = new(filePath);
 
                 // Polls every 250 ms for up to 20 s until no other process holds the file open.
-                while (IsFileLocked(plik))
+                while (IsFileLocked(fileInfo))
                 {
                     if (printStopWatch.Elapsed.TotalSeconds > 20)
                     {
-                        quese = true;
+                        fileLockTimedOut = true;
                         break;
                     }
                     Thread.Sleep(250);
                 }
 
                 // Delete only file with time print stream below 20s.
-                if (!quese)
+                if (!fileLockTimedOut)
                 {
                     File.Delete(filePath);
                 }
@@ -163,7 +163,7 @@ namespace torvebex.Utils
 
                 Mouse.OverrideCursor = Cursors.Arrow;
                 // A failed or timed-out print has already shown its error box.
-                if (isPrinted) BrivoVel.ShowNotificationStatic(string.Format(Resources.PDFFilePrinted, printerSettings.PrinterName), Resources.SuccessTitle);
+                if (isPrinted) CustomMessageBox.ShowNotificationStatic(string.Format(Resources.PDFFilePrinted, printerSettings.PrinterName), Resources.SuccessTitle);
             }
         }
 
@@ -519,8 +519,8 @@ namespace torvebex.Utils
             // first axis built for the same bins.
             var bins = Factory.CreateHistogramBins(values, AppSettings.Instance.BinSize);
             var values2 = new ObservableCollection<double>(Factory.CreateHistogram(bins, "", null, AppSettings.Instance.BinSize)[0].Values!.Cast<double>());
-            var loelao = Factory.CreateHistogramXAxis(bins, AppSettings.Instance.BinSize);
-            var labels = loelao[0].Labels;
+            var xAxes = Factory.CreateHistogramXAxis(bins, AppSettings.Instance.BinSize);
+            var labels = xAxes[0].Labels;
             for (int i = 0; i < values2.Count; i++)
             {
                 // Add point

@@ -336,7 +336,7 @@ namespace torvebex.ViewModels
         private async void Delete(MeasurementSession sessionToDelete)
         {
             var measurementUuidsToDelete = new List<string>();
-            var msgBox = new BrivoVel();
+            var msgBox = new CustomMessageBox();
             msgBox.ConfigureForDeleteConfirmation(isUploaded: sessionToDelete.IsUploaded == 1);
             
             var messageBoxResult = msgBox.ShowAndAwaitResult();
@@ -344,7 +344,7 @@ namespace torvebex.ViewModels
             {
                 // When the user also asks for cloud deletion, the cloud delete runs first. A
                 // missing connection or cloud error then leaves the local copy untouched.
-                case BrivoVelResult.Yes: //delete msg box answered with yes
+                case CustomMessageBoxResult.Yes: //delete msg box answered with yes
                     if (sessionToDelete.IsUploaded == 1 && msgBox.CheckBox1.IsChecked == true)
                     {
                         // The loading state is set before the connectivity check, so every early
@@ -352,7 +352,7 @@ namespace torvebex.ViewModels
                         IsLoading = true;
                         if (!_cloudService.IsInternetAvailable())
                         {
-                            BrivoVel.ShowNoInternetStatic();
+                            CustomMessageBox.ShowNoInternetStatic();
                             IsLoading = false;
                             return;
                         }
@@ -363,7 +363,7 @@ namespace torvebex.ViewModels
                         }
                         catch (Exception e)
                         {
-                            BrivoVel.ShowErrorStatic(string.Format(Resources.CloudError, e.Message), Resources.Error);
+                            CustomMessageBox.ShowErrorStatic(string.Format(Resources.CloudError, e.Message), Resources.Error);
                             IsLoading = false;
                             return;
                         }
@@ -375,14 +375,14 @@ namespace torvebex.ViewModels
 
                 // The No answer still deletes the session, but only locally. Only Ok and Cancel
                 // keep it.
-                case BrivoVelResult.No: // delete msg box answered with no
+                case CustomMessageBoxResult.No: // delete msg box answered with no
                     MeasurementSessions.Remove(sessionToDelete);
                     _dataService.RemoveMeasurementSession(sessionToDelete);
                     break;
 
-                case BrivoVelResult.Ok:
+                case CustomMessageBoxResult.Ok:
                     break;
-                case BrivoVelResult.Cancel:
+                case CustomMessageBoxResult.Cancel:
                     break;
             }
 
@@ -406,18 +406,18 @@ namespace torvebex.ViewModels
             var selectedMeasurements = MeasurementSessions.Where(ms => ms.IsSelected).ToList();
             if (selectedMeasurements.Count == 0)
             {
-                BrivoVel.ShowErrorStatic(Resources.NoMeasurementsSelected, Resources.Error);
+                CustomMessageBox.ShowErrorStatic(Resources.NoMeasurementsSelected, Resources.Error);
                 return;
             }
             // Gluten means are computed for all selected sessions before the format is chosen, so
             // both Excel and CSV get the same map.
             var glutenIsoResults = BuildGlutenIsoMeanMap(selectedMeasurements);
-            var msgBox = new BrivoVel();
+            var msgBox = new CustomMessageBox();
             msgBox.ConfigureForExportToFile();
             var messageBoxResult = msgBox.ShowAndAwaitResult();
             switch (messageBoxResult)
             {
-                case BrivoVelResult.Ok:
+                case CustomMessageBoxResult.Ok:
                     // CheckBox1 means Excel and CheckBox2 means CSV. If neither is checked, Ok
                     // exports nothing.
                     if (msgBox.CheckBox1.IsChecked == true)
@@ -434,7 +434,7 @@ namespace torvebex.ViewModels
                         {
                             var excelSavePath = saveFileDialog.FileName;
                             ExcelFileCreator.WriteMeasurementsToExcel(selectedMeasurements, excelSavePath, _settings, _dataService.GetHideOilCalibrationMap(), glutenIsoResults);
-                            BrivoVel.ShowNotificationStatic(Resources.ExcelFileGenerated, Resources.SuccessTitle);
+                            CustomMessageBox.ShowNotificationStatic(Resources.ExcelFileGenerated, Resources.SuccessTitle);
 
                         }
                         IsLoading = false;
@@ -453,14 +453,14 @@ namespace torvebex.ViewModels
                         {
                             var csvSavePath = saveFileDialog.FileName;
                             await CsvCreator.WriteMeasurementsToCsv(selectedMeasurements, csvSavePath, _settings, _dataService.GetHideOilCalibrationMap(), glutenIsoResults);
-                            BrivoVel.ShowNotificationStatic(Resources.CSVFileGenerated, Resources.SuccessTitle);
+                            CustomMessageBox.ShowNotificationStatic(Resources.CSVFileGenerated, Resources.SuccessTitle);
 
                         }
                         IsLoading = false;
                     }
                     
                     break;
-                case BrivoVelResult.Cancel:
+                case CustomMessageBoxResult.Cancel:
                     break;
                
             }
@@ -511,13 +511,13 @@ namespace torvebex.ViewModels
             var selectedMeasurements = MeasurementSessions.Where(ms => ms.IsSelected).ToList();
             if (selectedMeasurements.Count == 0)
             {
-                BrivoVel.ShowErrorStatic(Resources.MeasurementNoSelected, Resources.Error);
+                CustomMessageBox.ShowErrorStatic(Resources.MeasurementNoSelected, Resources.Error);
                 return;
             }
 
             if (!_cloudService.IsInternetAvailable())
             {
-                BrivoVel.ShowNoInternetStatic();
+                CustomMessageBox.ShowNoInternetStatic();
                 return;
             }
 
@@ -555,7 +555,7 @@ namespace torvebex.ViewModels
                         var errorMessage = e.IsServerError
                             ? e.Message
                             : string.Format(Resources.CloudError, e.Message);
-                        BrivoVel.ShowErrorStatic(errorMessage, Resources.Error);
+                        CustomMessageBox.ShowErrorStatic(errorMessage, Resources.Error);
                         // The first failing session stops the rest. Sessions uploaded before it
                         // stay marked as uploaded.
                         break;
@@ -567,7 +567,7 @@ namespace torvebex.ViewModels
                 var errorMessage = e.IsServerError
                     ? e.Message
                     : string.Format(Resources.CloudError, e.Message);
-                BrivoVel.ShowErrorStatic(errorMessage, Resources.Error);
+                CustomMessageBox.ShowErrorStatic(errorMessage, Resources.Error);
             }
 
             // Uploads that other screens start later are not part of this progress
@@ -599,15 +599,15 @@ namespace torvebex.ViewModels
 
         private async void CloudMeasurementChanged(MeasurementSession session)
         {
-            var msgBox = new BrivoVel();
+            var msgBox = new CustomMessageBox();
             msgBox.ConfigureYesNoStatic(Resources.MeasurementUpdateCloudMessage, Resources.MeasurementConfirmationTitle);
             msgBox.ShowAndAwaitResult();
             // Answering No keeps the cloud copy unchanged while the local edit is still saved.
-            if (msgBox.MessageBoxResult == BrivoVelResult.Yes)
+            if (msgBox.MessageBoxResult == CustomMessageBoxResult.Yes)
             {
                 if (!_cloudService.IsInternetAvailable())
                 {
-                    BrivoVel.ShowNoInternetStatic();
+                    CustomMessageBox.ShowNoInternetStatic();
                     return;
                 }
 
@@ -623,7 +623,7 @@ namespace torvebex.ViewModels
                     var errorMessage = e.IsServerError
                         ? e.Message
                         : string.Format(Resources.CloudError, e.Message);
-                    BrivoVel.ShowErrorStatic(errorMessage, Resources.Error);
+                    CustomMessageBox.ShowErrorStatic(errorMessage, Resources.Error);
                 }
             }
         }

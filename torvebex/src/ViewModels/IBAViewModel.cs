@@ -319,12 +319,12 @@ public class IBAViewModel : Screen
                 ProteinIBA = result;
                 // A single shared error line shows the most recent validation result. Fixing one
                 // field therefore clears the message even if another field is still invalid.
-                IBAErrortatus = "";
+                IBAErrorStatus = "";
             }
             else
             {
                 ProteinIBA = null;
-                IBAErrortatus = error;
+                IBAErrorStatus = error;
             }
 
             proteinIBAValue = value;
@@ -343,12 +343,12 @@ public class IBAViewModel : Screen
             if (string.IsNullOrEmpty(error))
             {
                 MoistureIBA = result;
-                IBAErrortatus = "";
+                IBAErrorStatus = "";
             }
             else
             {
                 MoistureIBA = null;
-                IBAErrortatus = error;
+                IBAErrorStatus = error;
             }
 
             moistureBAValue = value;
@@ -367,12 +367,12 @@ public class IBAViewModel : Screen
             if (string.IsNullOrEmpty(error))
             {
                 OilIBA = result;
-                IBAErrortatus = "";
+                IBAErrorStatus = "";
             }
             else
             {
                 OilIBA = null;
-                IBAErrortatus = error;
+                IBAErrorStatus = error;
             }
 
             oilBAValue = value;
@@ -392,12 +392,12 @@ public class IBAViewModel : Screen
             if (string.IsNullOrEmpty(error))
             {
                 GlutenISOIBA = result;
-                IBAErrortatus = "";
+                IBAErrorStatus = "";
             }
             else
             {
                 GlutenISOIBA = null;
-                IBAErrortatus = error;
+                IBAErrorStatus = error;
             }
 
             glutenISOIBAValue = value;
@@ -429,12 +429,12 @@ public class IBAViewModel : Screen
             if (string.IsNullOrEmpty(error))
             {
                 ProteinIBASlope = result;
-                IBAErrortatus = "";
+                IBAErrorStatus = "";
             }
             else
             {
                 ProteinIBASlope = null;
-                IBAErrortatus = error;
+                IBAErrorStatus = error;
             }
 
             proteinIBASlopeValue = value;
@@ -454,12 +454,12 @@ public class IBAViewModel : Screen
             if (string.IsNullOrEmpty(error))
             {
                 MoistureIBASlope = result;
-                IBAErrortatus = "";
+                IBAErrorStatus = "";
             }
             else
             {
                 MoistureIBASlope = null;
-                IBAErrortatus = error;
+                IBAErrorStatus = error;
             }
 
             moistureIBASlopeValue = value;
@@ -479,12 +479,12 @@ public class IBAViewModel : Screen
             if (string.IsNullOrEmpty(error))
             {
                 OilIBASlope = result;
-                IBAErrortatus = "";
+                IBAErrorStatus = "";
             }
             else
             {
                 OilIBASlope = null;
-                IBAErrortatus = error;
+                IBAErrorStatus = error;
             }
 
             oilIBASlopeValue = value;
@@ -503,12 +503,12 @@ public class IBAViewModel : Screen
             if (string.IsNullOrEmpty(error))
             {
                 GlutenGOSTIBA = result;
-                IBAErrortatus = "";
+                IBAErrorStatus = "";
             }
             else
             {
                 GlutenGOSTIBA = null;
-                IBAErrortatus = error;
+                IBAErrorStatus = error;
             }
 
             glutenGOSTIBAValue = value;
@@ -550,13 +550,13 @@ public class IBAViewModel : Screen
         }
     }
 
-    public string? IBAErrortatus
+    public string? IBAErrorStatus
     {
         get => _ibaErrorStatus;
         set
         {
             _ibaErrorStatus = value;
-            NotifyOfPropertyChange(() => IBAErrortatus);
+            NotifyOfPropertyChange(() => IBAErrorStatus);
         }
     }
 
@@ -633,7 +633,7 @@ public class IBAViewModel : Screen
         if (SelectedDevice == null || SelectedIBACalibration == null)
         {
             _logger.LogError($"Selected device or calibration is null");
-            IBAErrortatus = Properties.Resources.IBASaveFailedMessage;
+            IBAErrorStatus = Properties.Resources.IBASaveFailedMessage;
             return;
         }
 
@@ -645,11 +645,11 @@ public class IBAViewModel : Screen
                 Math.Abs(MoistureIBASlope!.Value - 1) > 1e-10 ||
                 Math.Abs(OilIBASlope!.Value - 1) > 1e-10))
         {
-            var slopeWarning = new BrivoVel();
+            var slopeWarning = new CustomMessageBox();
             slopeWarning.ConfigureConfirmWithCheckbox(
                 Properties.Resources.IBAChangeSlopeTitle, Properties.Resources.IBAChangeSlopeMessage,
                 Properties.Resources.Save, Properties.Resources.Cancel, Properties.Resources.IBAChangeSlopeCheckbox, true);
-            if (slopeWarning.ShowAndAwaitResult() != BrivoVelResult.Yes)
+            if (slopeWarning.ShowAndAwaitResult() != CustomMessageBoxResult.Yes)
             {
                 IBASaveStatus = "";
                 return;
@@ -710,7 +710,7 @@ public class IBAViewModel : Screen
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
                 IBASaveStatus = "";
-                IBAErrortatus = (Properties.Resources.IBASaveFailedMessage + e.Message);
+                IBAErrorStatus = (Properties.Resources.IBASaveFailedMessage + e.Message);
                 Mouse.OverrideCursor = Cursors.Arrow;
             });
         }
@@ -733,7 +733,7 @@ public class IBAViewModel : Screen
             if (!_cloudService.IsInternetAvailable())
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
-                IBAErrortatus = Properties.Resources.IBALoadFailedMessage;
+                IBAErrorStatus = Properties.Resources.IBALoadFailedMessage;
                 return;
             }
 
@@ -772,7 +772,7 @@ public class IBAViewModel : Screen
                 _logger.LogDebug("IsGrainNetwork: " + IsGrainNetworkCorrection);
 
                 IsDeviceCorrectionSaveEnabled = false;
-                IBAErrortatus = "";
+                IBAErrorStatus = "";
                 IBASaveStatus = "";
 
                 // The oil and gluten fields are shown only for calibrations listed in the
@@ -788,7 +788,7 @@ public class IBAViewModel : Screen
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
                 _logger.LogError($"Cloud error: {e}");
-                IBAErrortatus = Properties.Resources.IBALoadFailedMessage;
+                IBAErrorStatus = Properties.Resources.IBALoadFailedMessage;
             });
         }
         catch (Exception e)
@@ -797,7 +797,7 @@ public class IBAViewModel : Screen
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
                 _logger.LogError($"Unexpected correction load error: {e}");
-                IBAErrortatus = Properties.Resources.IBALoadFailedMessage;
+                IBAErrorStatus = Properties.Resources.IBALoadFailedMessage;
             });
         }
     }
@@ -833,7 +833,7 @@ public class IBAViewModel : Screen
 
         // Every field is valid at this point, so any error message left over from an earlier edit
         // is cleared.
-        IBAErrortatus = "";
+        IBAErrorStatus = "";
 
         var proteinChanged =
             Math.Abs((double)ProteinIBA - OffsetToUIValue(CurrentCorrection.protein_percentage_offset, proteinMoistureBase)) > 1e-10;

@@ -111,10 +111,10 @@ namespace torvebex.ViewModels
                 if (updateLink != null)
                 {
                     _logger.LogDebug("AppUpdateAvailable");
-                    BrivoVel updateMessageBox = new BrivoVel();
+                    CustomMessageBox updateMessageBox = new CustomMessageBox();
                     updateMessageBox.ConfigureYesNoStatic(Resources.AppUpdateAvailableMessage, Resources.AppUpdateAvailableTitle);
 
-                    if (updateMessageBox.ShowAndAwaitResult() == BrivoVelResult.Yes)
+                    if (updateMessageBox.ShowAndAwaitResult() == CustomMessageBoxResult.Yes)
                     {
                         // The loading state stays while the update starts; the program then closes.
                         IsLoading = true;
@@ -172,7 +172,7 @@ namespace torvebex.ViewModels
             // unchanged.
             if (!_cloudService.IsInternetAvailable())
             {
-                BrivoVel.ShowNoInternetStatic();
+                CustomMessageBox.ShowNoInternetStatic();
                 IsLoading = false;
                 return;
             }
@@ -211,7 +211,7 @@ namespace torvebex.ViewModels
                     // the user can try again.
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        BrivoVel.ShowErrorStatic(result.Item2, Resources.ErrorLogin, true);
+                        CustomMessageBox.ShowErrorStatic(result.Item2, Resources.ErrorLogin, true);
                         IsLoading = false;
                         LoadingText = ""; ;
                         IsLoginButtonEnabled = true;
@@ -224,7 +224,7 @@ namespace torvebex.ViewModels
                 _logger.LogError("Login or sync failed: " + e.Message);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    BrivoVel.ShowErrorStatic(e.Message, Resources.ErrorLogin, true);
+                    CustomMessageBox.ShowErrorStatic(e.Message, Resources.ErrorLogin, true);
                     IsLoading = false;
                     LoadingText = "";
                     IsLoginButtonEnabled = true;

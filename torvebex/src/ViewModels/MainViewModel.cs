@@ -285,18 +285,18 @@ public class MainViewModel : Conductor<object>.Collection.OneActive,
             if (updateUrl != null)
             {
                 _logger.LogDebug("AppUpdateAvailable");
-                BrivoVelResult result = BrivoVelResult.No;
+                CustomMessageBoxResult result = CustomMessageBoxResult.No;
                 // Invoke is synchronous, so result is assigned before the check below. It stays No
                 // if the dialog returns nothing else.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var brivoVel = new BrivoVel();
+                    var brivoVel = new CustomMessageBox();
                     brivoVel.ConfigureYesNoStatic(Properties.Resources.AppUpdateAvailableMessage,
                         Properties.Resources.AppUpdateAvailableTitle);
                     result = brivoVel.ShowAndAwaitResult();
 
                 });
-                if (result == BrivoVelResult.Yes)
+                if (result == CustomMessageBoxResult.Yes)
                 {
                     IsSyncing = true;
                     IsLoading = true;
@@ -325,7 +325,7 @@ public class MainViewModel : Conductor<object>.Collection.OneActive,
             Application.Current.Dispatcher.Invoke(() =>
             {
                 System.Media.SystemSounds.Exclamation.Play();
-                var brivoVel = new BrivoVel();
+                var brivoVel = new CustomMessageBox();
                 // The update kind string chooses the message text. Any unlisted value falls back
                 // to the calibration text.
                 switch (updatesAvailable)
@@ -357,13 +357,13 @@ public class MainViewModel : Conductor<object>.Collection.OneActive,
                 // runs synchronously inside Invoke. Any result value not listed throws.
                 switch (brivoVel.ShowAndAwaitResult())
                 {
-                    case BrivoVelResult.Yes:
+                    case CustomMessageBoxResult.Yes:
                         _ = SyncSettings();
                         break;
-                    case BrivoVelResult.Cancel:
+                    case CustomMessageBoxResult.Cancel:
                         break;
-                    case BrivoVelResult.No:
-                    case BrivoVelResult.Ok:
+                    case CustomMessageBoxResult.No:
+                    case CustomMessageBoxResult.Ok:
                         break;
                     default:
                         throw new ArgumentOutOfRangeException();
@@ -383,7 +383,7 @@ public class MainViewModel : Conductor<object>.Collection.OneActive,
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
-                BrivoVel.ShowNotificationStatic(Properties.Resources.PleaseWait,
+                CustomMessageBox.ShowNotificationStatic(Properties.Resources.PleaseWait,
                     Properties.Resources.NavigationDisabled, true);
             });
             return true;

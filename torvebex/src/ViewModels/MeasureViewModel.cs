@@ -352,7 +352,7 @@ public class MeasureViewModel : Screen,
             var measurementSettings = await Task.Run(() => ApplySettings(calibration.Uuid!));
             if (measurementSettings == null)
             {
-                BrivoVel.ShowErrorStatic(Resources.ErrorSettingsDownload, Resources.Error);
+                CustomMessageBox.ShowErrorStatic(Resources.ErrorSettingsDownload, Resources.Error);
                 return;
             }
 
@@ -387,12 +387,12 @@ public class MeasureViewModel : Screen,
             _logger.LogError($"Reference measurement failed: {e.Message}");
             // No sample was taken: this turns the lamp off and resets the coordinator.
             await Task.Run(() => _measurementCoordinator.EndMeasurement(0, ""));
-            BrivoVel.ShowErrorStatic(e.Message, Resources.Error);
+            CustomMessageBox.ShowErrorStatic(e.Message, Resources.Error);
         }
         catch (SensorException e)
         {
             _logger.LogError($"SensorException: {e.Message}");
-            BrivoVel.ShowErrorStatic(e.Message, Resources.Error);
+            CustomMessageBox.ShowErrorStatic(e.Message, Resources.Error);
             await _eventAggregator.PublishOnCurrentThreadAsync(
                 new SensorStatusChangeReport(SensorStatus.DisconnectedWhenStartingMeasurement, null));
         }
@@ -617,7 +617,7 @@ public class MeasureViewModel : Screen,
         {
             _logger.LogError("UploadSession error: " + e.Message);
             var errorMessage = e.IsServerError ? e.Message : string.Format(Resources.CloudError, e.Message);
-            BrivoVel.ShowErrorStatic(errorMessage, Resources.Error);
+            CustomMessageBox.ShowErrorStatic(errorMessage, Resources.Error);
         }
     }
 
@@ -635,7 +635,7 @@ public class MeasureViewModel : Screen,
         catch (IOException e)
         {
             _logger.LogError("CSV export error: " + e.Message);
-            BrivoVel.ShowErrorStatic(e.Message, Resources.Error);
+            CustomMessageBox.ShowErrorStatic(e.Message, Resources.Error);
         }
     }
 
@@ -679,7 +679,7 @@ public class MeasureViewModel : Screen,
         if (Session.IsUploaded != 1) return;
         if (!_cloudService.IsInternetAvailable())
         {
-            BrivoVel.ShowNoInternetStatic();
+            CustomMessageBox.ShowNoInternetStatic();
             return;
         }
         try
@@ -689,7 +689,7 @@ public class MeasureViewModel : Screen,
         catch (MeasurementUploadException e)
         {
             var errorMessage = e.IsServerError ? e.Message : string.Format(Resources.CloudError, e.Message);
-            BrivoVel.ShowErrorStatic(errorMessage, Resources.Error);
+            CustomMessageBox.ShowErrorStatic(errorMessage, Resources.Error);
         }
     }
 
@@ -758,7 +758,7 @@ public class MeasureViewModel : Screen,
             }
             if (measurementSettings == null)
             {
-                BrivoVel.ShowErrorStatic(Resources.ErrorSettingsDownload, Resources.Error);
+                CustomMessageBox.ShowErrorStatic(Resources.ErrorSettingsDownload, Resources.Error);
                 return Task.CompletedTask;
             }
             var mass = message.FilledCupMass.Value - (_settings.ScaleCupTare ?? 0);
@@ -767,7 +767,7 @@ public class MeasureViewModel : Screen,
         }
         catch (SensorException e)
         {
-            BrivoVel.ShowErrorStatic(e.Message, Resources.Error);
+            CustomMessageBox.ShowErrorStatic(e.Message, Resources.Error);
             return Task.CompletedTask;
         }
 

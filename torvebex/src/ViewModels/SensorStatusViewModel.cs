@@ -339,7 +339,7 @@ namespace torvebex.ViewModels
                 }
                 catch (CloudTokenRefreshException)
                 {
-                    BrivoVel.ShowErrorStatic(string.Format(torvebex.Properties.Resources.LoginRequiredMessage, _settings.UserEmail),
+                    CustomMessageBox.ShowErrorStatic(string.Format(torvebex.Properties.Resources.LoginRequiredMessage, _settings.UserEmail),
                         torvebex.Properties.Resources.LoginRequiredTitle, true);
                     // Shutdown is requested before the logout calls. Those calls still run,
                     // because Shutdown does not end this method.
@@ -575,7 +575,7 @@ namespace torvebex.ViewModels
                         // Run on UI thread
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            BrivoVel.ShowErrorStatic(string.Format(torvebex.Properties.Resources.CloudError, e.Message),
+                            CustomMessageBox.ShowErrorStatic(string.Format(torvebex.Properties.Resources.CloudError, e.Message),
                             torvebex.Properties.Resources.Error, true);
                             HandleCloudOperationFailed();
                         });
@@ -628,7 +628,7 @@ namespace torvebex.ViewModels
                 {
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        BrivoVel.ShowErrorStatic(torvebex.Properties.Resources.SensorNotSupportedMessage,
+                        CustomMessageBox.ShowErrorStatic(torvebex.Properties.Resources.SensorNotSupportedMessage,
                             torvebex.Properties.Resources.Error, true);
                         HandleCloudOperationFailed();
                     });
@@ -639,7 +639,7 @@ namespace torvebex.ViewModels
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    BrivoVel.ShowErrorStatic(string.Format(torvebex.Properties.Resources.CloudError, e.Message),
+                    CustomMessageBox.ShowErrorStatic(string.Format(torvebex.Properties.Resources.CloudError, e.Message),
                     torvebex.Properties.Resources.Error, true);
                     HandleCloudOperationFailed();
                 });

@@ -60,7 +60,7 @@ public class SettingsViewModel : LanguageChangeViewModelBase
     /// <summary>
     /// Gets a value indicating whether the DJ theme is activated.
     /// </summary>
-    public bool RalmeLin => ApplicationConstants.MELLERIX;
+    public bool DJThemeActivated => ApplicationConstants.MELLERIX;
     
     /// <summary>
     /// Gets or sets the user email.
@@ -805,7 +805,7 @@ public class SettingsViewModel : LanguageChangeViewModelBase
         AppUpdateStatus = Resources.Checking;
         if(!_cloudService.IsInternetAvailable())
         {
-            BrivoVel.ShowNotificationStatic(Resources.NoInternetMessage, Resources.NoInternetTitle);
+            CustomMessageBox.ShowNotificationStatic(Resources.NoInternetMessage, Resources.NoInternetTitle);
             return;
         }
         newAppUrl = await _dataSync.CheckAppUpdateAvailable();
@@ -833,7 +833,7 @@ public class SettingsViewModel : LanguageChangeViewModelBase
         {
             // The button is put back to its download text so the user can retry once online.
             AppUpdateCheckButtonText = Resources.DownloadUpdate;
-            BrivoVel.ShowNotificationStatic(Resources.NoInternetMessage, Resources.NoInternetTitle);
+            CustomMessageBox.ShowNotificationStatic(Resources.NoInternetMessage, Resources.NoInternetTitle);
             return;
         }
         AppUpdateCheckButtonText = Resources.Downloading;
@@ -847,7 +847,7 @@ public class SettingsViewModel : LanguageChangeViewModelBase
     {
         if (!_cloudService.IsInternetAvailable())
         {
-            BrivoVel.ShowNotificationStatic(Resources.NoInternetMessage, Resources.NoInternetTitle);
+            CustomMessageBox.ShowNotificationStatic(Resources.NoInternetMessage, Resources.NoInternetTitle);
             return;
         }
         
@@ -887,7 +887,7 @@ public class SettingsViewModel : LanguageChangeViewModelBase
     private void HandleSensorUpdateFailed(SensorException e)
     {
         _logger.LogError($"SensorException: {e}");
-        BrivoVel.ShowNotificationStatic(Resources.SensorUpdateFailedMessage, Resources.SensorUpdateFailedTitle);
+        CustomMessageBox.ShowNotificationStatic(Resources.SensorUpdateFailedMessage, Resources.SensorUpdateFailedTitle);
     }
 
     /// <summary>
@@ -1004,12 +1004,12 @@ public class SettingsViewModel : LanguageChangeViewModelBase
     /// </summary>
     public void Logout()
     {
-        var messageBox = new BrivoVel();
+        var messageBox = new CustomMessageBox();
         messageBox.ConfigureYesNoStatic(Resources.LogOutMessage, Resources.LogOutTitle);
         var logoutConfirmed = messageBox.ShowAndAwaitResult();
         // Any answer other than Yes leaves the session untouched. On Yes, both cloud and local
         // sessions are ended before the application shuts down.
-        if (logoutConfirmed == BrivoVelResult.Yes)
+        if (logoutConfirmed == CustomMessageBoxResult.Yes)
         {
             _cloudService.Logout();
             _dataService.Logout();
@@ -1053,7 +1053,7 @@ public class SettingsViewModel : LanguageChangeViewModelBase
                 {
                     Mouse.OverrideCursor = Cursors.Arrow;
                     IsLoading = false;
-                    BrivoVel.ShowErrorStatic(Resources.AuditlogDownloadError, Resources.Error);
+                    CustomMessageBox.ShowErrorStatic(Resources.AuditlogDownloadError, Resources.Error);
                 });
                 return null;
             }
@@ -1083,7 +1083,7 @@ public class SettingsViewModel : LanguageChangeViewModelBase
         IsLoading = false;
         if (buffer == null)
         {
-            BrivoVel.ShowErrorStatic("Try again", "Error");
+            CustomMessageBox.ShowErrorStatic("Try again", "Error");
             return;
         }
         // Each entry of the log becomes one CSV line, joined with "\n".

@@ -3,7 +3,7 @@ namespace torvebex.Views
     /// <summary>
     /// The answer chosen in a dialog, such as Yes, No, Ok or Cancel.
     /// </summary>
-    public enum BrivoVelResult
+    public enum CustomMessageBoxResult
     {
         Yes,
         No,

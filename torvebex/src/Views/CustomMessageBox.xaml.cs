@@ -7,21 +7,21 @@ using System.Windows.Input;
 namespace torvebex.Views
 {
     /// <summary>
-    /// Interaction logic for BrivoVel.xaml
+    /// Interaction logic for CustomMessageBox.xaml
     /// </summary>
-    public partial class BrivoVel : Window
+    public partial class CustomMessageBox : Window
     {
         /// <summary>
         /// Keeps the enum's default value if the window is closed without one of the four buttons.
         /// </summary>
-        public BrivoVelResult MessageBoxResult { get; private set; }
+        public CustomMessageBoxResult MessageBoxResult { get; private set; }
         /// <summary>
         /// An unchecked or indeterminate checkbox gives false.
         /// </summary>
         public bool IsCheckBox1Checked => CheckBox1.IsChecked == true;
 
 
-        public BrivoVel()
+        public CustomMessageBox()
         {
             InitializeComponent();
             this.KeyDown += User_KeyDown;
@@ -86,12 +86,12 @@ namespace torvebex.Views
 
         public void User_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            LoggerService.Instance.LogDebug("==== BrivoVel KeyDown: " + e.Key.ToString());
+            LoggerService.Instance.LogDebug("==== CustomMessageBox KeyDown: " + e.Key.ToString());
         }
 
         public void User_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            LoggerService.Instance.LogDebug("==== BrivoVel KeyUp: " + e.Key.ToString());
+            LoggerService.Instance.LogDebug("==== CustomMessageBox KeyUp: " + e.Key.ToString());
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace torvebex.Views
             {
                 SystemSounds.Exclamation.Play();
             }
-            var customMessageBox = new BrivoVel();
+            var customMessageBox = new CustomMessageBox();
             customMessageBox.ShowError(message, title);
         }
 
@@ -114,13 +114,13 @@ namespace torvebex.Views
             {
                 SystemSounds.Exclamation.Play();
             }
-            var customMessageBox = new BrivoVel();
+            var customMessageBox = new CustomMessageBox();
             customMessageBox.ShowNotification(message, title);
         }
 
         public static void ShowNoInternetStatic()
         {
-            var customMessageBox = new BrivoVel();
+            var customMessageBox = new CustomMessageBox();
             customMessageBox.ShowNoInternet();
         }
 
@@ -181,7 +181,7 @@ namespace torvebex.Views
         /// ShowDialog returns only after a button handler or another path closes the window. The
         /// value read here is whatever that handler recorded.
         /// </summary>
-        public BrivoVelResult ShowAndAwaitResult()
+        public CustomMessageBoxResult ShowAndAwaitResult()
         {
             this.ShowDialog();
             return MessageBoxResult;
@@ -323,25 +323,25 @@ namespace torvebex.Views
         {
             // The result is recorded before Close so that ShowAndAwaitResult can read it after
             // ShowDialog returns.
-            MessageBoxResult = BrivoVelResult.Yes;
+            MessageBoxResult = CustomMessageBoxResult.Yes;
             this.Close();
         }
 
         private void NoButton_Click(object sender, RoutedEventArgs e)
         {
-            MessageBoxResult = BrivoVelResult.No;
+            MessageBoxResult = CustomMessageBoxResult.No;
             this.Close();
         }
 
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            MessageBoxResult = BrivoVelResult.Ok;
+            MessageBoxResult = CustomMessageBoxResult.Ok;
             this.Close();
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
-            MessageBoxResult = BrivoVelResult.Cancel;
+            MessageBoxResult = CustomMessageBoxResult.Cancel;
             this.Close();
         }
 
