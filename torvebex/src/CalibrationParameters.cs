@@ -53,7 +53,7 @@ public class CalibrationParameters
     public static CalibrationParameters CreateFromSensorData(string data, ILoggerService logger)
     {
         // Fields are ';'-separated "key=value" pairs read by position, so a key's name is never
-        // checked, only its index. Keys must come in the order ToAuditlogRepresentation writes
+        // checked, only its index. Keys must come in the order ToAuditLogRepresentation writes
         // them.
         var parts = data.Split(';');
         // The trailing ';' gives a 14th empty entry, so the 13 written fields split into 14 parts;
@@ -94,7 +94,7 @@ public class CalibrationParameters
     }
 
 
-    public string ToAuditlogRepresentation()
+    public string ToAuditLogRepresentation()
     {
         // Every field, the last included, ends with ';', which CreateFromSensorData relies on for
         // its part count. Doubles are formatted with the current culture.

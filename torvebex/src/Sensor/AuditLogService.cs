@@ -7,7 +7,7 @@ namespace torvebex.Sensor
     /// <summary>
     /// Keeps the calibration and user parameters in the analyser's parameter areas and records every
     /// changed value in its audit log. The parameters are stored in the form of
-    /// CalibrationParameters.ToAuditlogRepresentation and UserParameters.ToAuditLogRepresentation;
+    /// CalibrationParameters.ToAuditLogRepresentation and UserParameters.ToAuditLogRepresentation;
     /// an audit entry is written as "category;name;old;new;", and the analyser puts its id and time
     /// in front of it.
     /// </summary>
@@ -37,7 +37,7 @@ namespace torvebex.Sensor
             }
 
             var previous = ReadCalibrationParameters(area.Value);
-            Write(area.Value, "Calibration", previous?.ToAuditlogRepresentation(), new CalibrationParameters(settings).ToAuditlogRepresentation());
+            Write(area.Value, "Calibration", previous?.ToAuditLogRepresentation(), new CalibrationParameters(settings).ToAuditLogRepresentation());
         }
 
         public void WriteUserParameters(UserParameters parameters)

@@ -138,7 +138,7 @@ public class MUtils
         {
             for (var j = 0; j < cols; j++)
             {
-                var value = matrix != null ? (uint)matrix[i][j] : 0;
+                var value = matrix != null ? matrix[i][j] : 0;
                 Marshal.WriteInt32(ptr, (i * cols + j) * 4, (int)value);  // Write uint value as int32
             }
         }
@@ -231,28 +231,22 @@ public class MUtils
     public static IntPtr CreateCompoundVectorPointer(Compound[] compounds)
     {
         GCHandle pinnedArray = GCHandle.Alloc(compounds, GCHandleType.Pinned);
-        var pointer = pinnedArray.AddrOfPinnedObject();
-
         // Return pointer to the pinned memory
-        return pointer;
+        return pinnedArray.AddrOfPinnedObject();
     }
     
     public static IntPtr CreateCompoundLimitVectorPointer(Compound_limit[] compoundLimits)
     {
         GCHandle pinnedArray = GCHandle.Alloc(compoundLimits, GCHandleType.Pinned);
-        var pointer = pinnedArray.AddrOfPinnedObject();
-
         // Return pointer to the pinned memory
-        return pointer;
+        return pinnedArray.AddrOfPinnedObject();
     }
 
     public static IntPtr CreateGprCompoundVectorPointer(Gpr_compound[] compounds)
     {
         GCHandle pinnedArray = GCHandle.Alloc(compounds, GCHandleType.Pinned);
-        var pointer = pinnedArray.AddrOfPinnedObject();
-        
         // Return pointer to the pinned memory
-        return pointer;
+        return pinnedArray.AddrOfPinnedObject();
     }
     
     /// <summary>
@@ -262,37 +256,29 @@ public class MUtils
     public static IntPtr CreateGprPreprocessPointer(Gpr_preprocess preprocess)
     {
         GCHandle pinnedArray = GCHandle.Alloc(preprocess, GCHandleType.Pinned);
-        var pointer = pinnedArray.AddrOfPinnedObject();
-        
         // Return pointer to the pinned memory
-        return pointer;
+        return pinnedArray.AddrOfPinnedObject();
     }
     
     public static IntPtr CreateGprCalibrationPointer(Gpr_calibration model)
     {
         GCHandle pinnedArray = GCHandle.Alloc(model, GCHandleType.Pinned);
-        var pointer = pinnedArray.AddrOfPinnedObject();
-        
         // Return pointer to the pinned memory
-        return pointer;
+        return pinnedArray.AddrOfPinnedObject();
     }
     
     public static IntPtr CreateGprModelVectorPointer(Gpr_model[] models)
     {
         GCHandle pinnedArray = GCHandle.Alloc(models, GCHandleType.Pinned);
-        var pointer = pinnedArray.AddrOfPinnedObject();
-        
         // Return pointer to the pinned memory
-        return pointer;
+        return pinnedArray.AddrOfPinnedObject();
     }
     
     public static IntPtr CreateGprUserInputVectorPointer(Gpr_user_input[] userInput)
     {
         GCHandle pinnedArray = GCHandle.Alloc(userInput, GCHandleType.Pinned);
-        var pointer = pinnedArray.AddrOfPinnedObject();
-        
         // Return pointer to the pinned memory
-        return pointer;
+        return pinnedArray.AddrOfPinnedObject();
     }
 
     // Convert IntPtr back to double
@@ -379,20 +365,20 @@ public class MUtils
     }
 
     /// <summary>
-    /// Reads i rows of i1 doubles in row-major order, matching CreateDoubleMatrixPointer's layout.
+    /// Reads rows of cols doubles in row-major order, matching CreateDoubleMatrixPointer's layout.
     /// </summary>
-    public static double[][] ReadDoubleMatrix(IntPtr outputPercentagesScans, int i, int i1)
+    public static double[][] ReadDoubleMatrix(IntPtr ptr, int rows, int cols)
     {
-        var expectedOutputBuffer = new double[i][];
-        for (var k = 0; k < i; k++)
+        var result = new double[rows][];
+        for (var row = 0; row < rows; row++)
         {
-            expectedOutputBuffer[k] = new double[i1];
-            for (var cnt = 0; cnt < i1; cnt++)
+            result[row] = new double[cols];
+            for (var col = 0; col < cols; col++)
             {
-                var currentAddress = new IntPtr(outputPercentagesScans.ToInt64() + ((k * i1) + cnt) * sizeof(double));
-                expectedOutputBuffer[k][cnt] = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(currentAddress));
+                var currentAddress = new IntPtr(ptr.ToInt64() + ((row * cols) + col) * sizeof(double));
+                result[row][col] = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(currentAddress));
             }
         }
-        return expectedOutputBuffer;
+        return result;
     }
 }

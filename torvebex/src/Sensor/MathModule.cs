@@ -162,9 +162,9 @@ public abstract class MathModule
             this.moisture_basis_value = MUtils.CreateDoublePointer(moistureBasisValue);
         }
 
-        public void SetupForCalibration(string newNme, double[] regressionVector, double mgSlopeCalibration, double mgOffsetCalibration, double percentageSlopeCalibration, double percentageOffsetCalibration, double percentageSlopeIba, double percentageOffsetIba, string moistureBasisName, double moistureBasisValue)
+        public void SetupForCalibration(string newName, double[] regressionVector, double mgSlopeCalibration, double mgOffsetCalibration, double percentageSlopeCalibration, double percentageOffsetCalibration, double percentageSlopeIba, double percentageOffsetIba, string moistureBasisName, double moistureBasisValue)
         {
-            MUtils.SetStringData(ref name, newNme);
+            MUtils.SetStringData(ref name, newName);
             MUtils.SetVectorData(ref regression_vector, regressionVector);
             MUtils.SetDoubleData(ref mg_slope_calibration, mgSlopeCalibration);
             MUtils.SetDoubleData(ref mg_offset_calibration, mgOffsetCalibration);
@@ -267,12 +267,12 @@ public abstract class MathModule
             this.blockage_data = Marshal.AllocHGlobal(Marshal.SizeOf<Blockage_test_data>());
 
             this.compounds = MUtils.CreateCompoundVectorPointer(compounds);
-            var bltd = new Blockage_test_data(dim, n_scans_sample);
-            var mdd = new Dft_mode_data();
+            var blockageTestData = new Blockage_test_data(dim, n_scans_sample);
+            var dftModeData = new Dft_mode_data();
             // The fDeleteOld argument is false because the freshly allocated memory holds no
             // earlier structure to release.
-            Marshal.StructureToPtr(bltd, this.blockage_data, false);
-            Marshal.StructureToPtr(mdd, this.dft_data, false);
+            Marshal.StructureToPtr(blockageTestData, this.blockage_data, false);
+            Marshal.StructureToPtr(dftModeData, this.dft_data, false);
 
             this.calibration_type = MUtils.CreateStringPointer(calibrationType);
             this.gpr_calibration = gprCalibration;
@@ -898,14 +898,14 @@ public abstract class MathModule
                     // Each block is doublesPerVector long; with a max size of 100x20, index 3
                     // starts 2*2000*8 = 32000 bytes in.
                     var activeSetVectorPointer = new IntPtr(active_set_vectors.ToInt64() + (model.active_set_vectors_index - 1) * doublesPerVector * sizeof(double));
-                    var activeSetVectorsIndexPointer = new IntPtr(active_set_size.ToInt64() + (model.active_set_vectors_index - 1) * 2 * sizeof(int));
-                    var activeSetVectorsIndexPointerPlus1 = new IntPtr(active_set_size.ToInt64() + ((model.active_set_vectors_index - 1) * 2 + 1) * sizeof(int));
+                    var activeSetSizeIPointer = new IntPtr(active_set_size.ToInt64() + (model.active_set_vectors_index - 1) * 2 * sizeof(int));
+                    var activeSetSizeJPointer = new IntPtr(active_set_size.ToInt64() + ((model.active_set_vectors_index - 1) * 2 + 1) * sizeof(int));
                     models_total[i] = new Gpr_model(
                     MUtils.CreateUint32Pointer((uint)model.dim),
                     MUtils.CreateUint32Pointer((uint)model.active_set_vectors_index),
                     activeSetVectorPointer,
-                    activeSetVectorsIndexPointer,
-                    activeSetVectorsIndexPointerPlus1,
+                    activeSetSizeIPointer,
+                    activeSetSizeJPointer,
                             MUtils.CreateUint32Pointer((uint)model.n_alpha),
                             MUtils.CreateUint32Pointer((uint)model.n_beta),
                             MUtils.CreateStringPointer(model.basis_function),
@@ -947,14 +947,14 @@ public abstract class MathModule
 
                 var preprocess = new Gpr_preprocess(model.preprocess_options);
                 var activeSetVectorPointer = new IntPtr(active_set_vectors.ToInt64() + (model.active_set_vectors_index - 1) * doublesPerVector * sizeof(double));
-                var activeSetVectorsIndexPointer = new IntPtr(active_set_size.ToInt64() + (model.active_set_vectors_index - 1) * 2 * sizeof(int));
-                var activeSetVectorsIndexPointerPlus1 = new IntPtr(active_set_size.ToInt64() + ((model.active_set_vectors_index - 1) * 2 + 1) * sizeof(int));
+                var activeSetSizeIPointer = new IntPtr(active_set_size.ToInt64() + (model.active_set_vectors_index - 1) * 2 * sizeof(int));
+                var activeSetSizeJPointer = new IntPtr(active_set_size.ToInt64() + ((model.active_set_vectors_index - 1) * 2 + 1) * sizeof(int));
                 models[i] = new Gpr_model(
                         MUtils.CreateUint32Pointer((uint)model.dim),
                         MUtils.CreateUint32Pointer((uint)model.active_set_vectors_index),
                         activeSetVectorPointer,
-                        activeSetVectorsIndexPointer,
-                        activeSetVectorsIndexPointerPlus1,
+                        activeSetSizeIPointer,
+                        activeSetSizeJPointer,
                         MUtils.CreateUint32Pointer((uint)model.n_alpha),
                         MUtils.CreateUint32Pointer((uint)model.n_beta),
                         MUtils.CreateStringPointer(model.basis_function),

@@ -419,7 +419,7 @@ namespace torvebex.Sensor
             // later differ per slot.
             for (var i = 0; i < settings.deviceConfiguration.benchtop_math_module_input_size; i++)
             {
-                Math_input mathModuleInput = new Math_input(
+                _math_inputs[i] = new Math_input(
                     deviceConfig.pixel_dimension, deviceConfig.number_of_scans_sample,
                     deviceConfig.number_of_scans_reference, deviceConfig.pixel_min, 
                     deviceConfig.pixel_max,  deviceConfig.percentages_average,
@@ -428,11 +428,9 @@ namespace torvebex.Sensor
                     deviceConfig.smoothing_parameter, deviceConfig.mg_to_flow_rate, 
                     deviceConfig.n_compounds, _compounds, gprPtr,
                     calibrationType);
-                _math_inputs[i] = mathModuleInput;
 
-                Math_output mathModuleOutput = new Math_output(deviceConfig.n_compounds,
+                _math_outputs[i] = new Math_output(deviceConfig.n_compounds,
                     deviceConfig.pixel_dimension, deviceConfig.number_of_scans_sample);
-                _math_outputs[i] = mathModuleOutput;
             }
         }
 
@@ -509,27 +507,27 @@ namespace torvebex.Sensor
                 return;
             }
 
-            var spc = ConvertBasisValueToBasisName(settings.moistureBase.Protein);
-            var smc = ConvertBasisValueToBasisName(settings.moistureBase.Moisture);
-            var scc = ConvertBasisValueToBasisName(settings.moistureBase.Carbohydrate);
-            var soc = ConvertBasisValueToBasisName(settings.moistureBase.Oil);
+            var proteinMoistureBase = ConvertBasisValueToBasisName(settings.moistureBase.Protein);
+            var moistureMoistureBase = ConvertBasisValueToBasisName(settings.moistureBase.Moisture);
+            var carbohydrateMoistureBase = ConvertBasisValueToBasisName(settings.moistureBase.Carbohydrate);
+            var oilMoistureBase = ConvertBasisValueToBasisName(settings.moistureBase.Oil);
 
             _compounds[0] = new Compound("protein", settings.calibrationVectors.protein_regression_vector,
                 settings.calibrationVectors.protein_mg_slope, settings.calibrationVectors.protein_mg_offset,
                 settings.calibrationVectors.protein_percentage_slope, settings.calibrationVectors.protein_percentage_offset,
-                settings.corrections.protein_percentage.slope, settings.corrections.protein_percentage.offset, spc.Item1, spc.Item2);
+                settings.corrections.protein_percentage.slope, settings.corrections.protein_percentage.offset, proteinMoistureBase.Item1, proteinMoistureBase.Item2);
             _compounds[1] = new Compound("moisture", settings.calibrationVectors.moisture_regression_vector,
                 settings.calibrationVectors.moisture_mg_slope, settings.calibrationVectors.moisture_mg_offset,
                 settings.calibrationVectors.moisture_percentage_slope, settings.calibrationVectors.moisture_percentage_offset,
-                settings.corrections.moisture_percentage.slope, settings.corrections.moisture_percentage.offset, smc.Item1, smc.Item2);
+                settings.corrections.moisture_percentage.slope, settings.corrections.moisture_percentage.offset, moistureMoistureBase.Item1, moistureMoistureBase.Item2);
             _compounds[2] = new Compound("carbohydrate", settings.calibrationVectors.carbohydrate_regression_vector,
                 settings.calibrationVectors.carbohydrate_mg_slope, settings.calibrationVectors.carbohydrate_mg_offset,
                 1.0, 0.0,
-                1.0, 0.0, scc.Item1, scc.Item2);
+                1.0, 0.0, carbohydrateMoistureBase.Item1, carbohydrateMoistureBase.Item2);
             _compounds[3] = new Compound("oil", settings.calibrationVectors.oil_regression_vector,
                 settings.calibrationVectors.oil_mg_slope, settings.calibrationVectors.oil_mg_offset,
                 settings.calibrationVectors.oil_percentage_slope, settings.calibrationVectors.oil_percentage_offset,
-                settings.corrections.oil_percentage.slope, settings.corrections.oil_percentage.offset, soc.Item1, soc.Item2);
+                settings.corrections.oil_percentage.slope, settings.corrections.oil_percentage.offset, oilMoistureBase.Item1, oilMoistureBase.Item2);
             _compoundStructsSet = true;
         }
 
@@ -800,7 +798,7 @@ namespace torvebex.Sensor
         /// </summary>
         public Tuple<List<Measurement>, double?, double[], double[], double[], double[]> EndMeasurement(int sessionID, string sessionUuid)
         {
-            void valiDateScans(double[] scans)
+            void ValidateScans(double[] scans)
             {
                 // Check if any element is not within 0 and 100
                 foreach (double scan in scans)
@@ -839,7 +837,7 @@ namespace torvebex.Sensor
             var darkUuid = Guid.NewGuid().ToString();
             var referenceUuid = Guid.NewGuid().ToString();
 
-            var sample1 = new Measurement
+            var darkMeasurement = new Measurement
             {
                 MeasuredAt = _measurement_times[0],
                 MeasurementSessionID = sessionID,
@@ -850,7 +848,7 @@ namespace torvebex.Sensor
                 SpectrumType = "dark"
             };
 
-            var sample2 = new Measurement
+            var referenceMeasurement = new Measurement
             {
                 MeasuredAt = _measurement_times[0],
                 MeasurementSessionID = sessionID,
@@ -862,15 +860,15 @@ namespace torvebex.Sensor
             };
 
             // The list order is reference, then dark, then one record per saved sample.
-            measurements.Add(sample2);
-            measurements.Add(sample1);
+            measurements.Add(referenceMeasurement);
+            measurements.Add(darkMeasurement);
 
             // The first two collected scans are the dark and the reference, in the order
             // TakeReference added them.
             if (ShouldCollectScans && _scans.Count >= 2)
             {
-                sample1.Scans = _scans[0];
-                sample2.Scans = _scans[1];
+                darkMeasurement.Scans = _scans[0];
+                referenceMeasurement.Scans = _scans[1];
             }
 
             List<double> proteinPercentages = new List<double>();
@@ -880,8 +878,8 @@ namespace torvebex.Sensor
 
             for (int i = 0; i < currentMeasurementIndex; i++)
             {
-                var output1 = _math_outputs[i];
-                var errorList = MUtils.ReadUint32Vector(output1.errors, 40);
+                var sampleOutput = _math_outputs[i];
+                var errorList = MUtils.ReadUint32Vector(sampleOutput.errors, 40);
                 string? error = null;
                 var sensorValues = _sensor_values[i];
 
@@ -900,9 +898,9 @@ namespace torvebex.Sensor
                     error = string.Join(",", errorList);
                 }
 
-                var percentages = MUtils.ReadDoubleVector(output1.percentages, 4);
-                var mgs = MUtils.ReadDoubleVector(output1.mg, 4);
-                var isOutlier = MUtils.ReadByte(output1.is_outlier);
+                var percentages = MUtils.ReadDoubleVector(sampleOutput.percentages, 4);
+                var mgs = MUtils.ReadDoubleVector(sampleOutput.mg, 4);
+                var isOutlier = MUtils.ReadByte(sampleOutput.is_outlier);
                 // A NaN in the final percentages or mg values aborts the whole call, after the
                 // same reset as below.
                 if (percentages.Any(double.IsNaN) || mgs.Any(double.IsNaN))
@@ -916,10 +914,10 @@ namespace torvebex.Sensor
                     throw new SensorException(Properties.Resources.ErrorUnexpected);
                 }
 
-                var averagedScans = MUtils.ReadDoubleVector(output1.sample, 64);
-                var nAveragedScans = MUtils.ReadUInt32(output1.n_averaged_scans);
+                var averagedScans = MUtils.ReadDoubleVector(sampleOutput.sample, 64);
+                var nAveragedScans = MUtils.ReadUInt32(sampleOutput.n_averaged_scans);
 
-                double[][] values = MUtils.ReadDoubleMatrix(output1.percentages_scans, settings.deviceConfiguration.number_of_scans_sample,
+                double[][] values = MUtils.ReadDoubleMatrix(sampleOutput.percentages_scans, settings.deviceConfiguration.number_of_scans_sample,
                        settings.deviceConfiguration.n_compounds);
 
                 if (nAveragedScans > settings.deviceConfiguration.number_of_scans_sample)
@@ -1020,10 +1018,10 @@ namespace torvebex.Sensor
             // so a failure here still leaves the state cleared.
             if (Debugger.IsAttached)
             {
-                valiDateScans(proteinPercentages.ToArray());
-                valiDateScans(moisturePercentages.ToArray());
-                valiDateScans(carbohydratePercentages.ToArray());
-                valiDateScans(oilPercentages.ToArray());
+                ValidateScans(proteinPercentages.ToArray());
+                ValidateScans(moisturePercentages.ToArray());
+                ValidateScans(carbohydratePercentages.ToArray());
+                ValidateScans(oilPercentages.ToArray());
             }
 
             return new Tuple<List<Measurement>, double?, double[], double[], double[], double[]>(measurements, kernelTemp, proteinPercentages.ToArray(),
@@ -1153,8 +1151,7 @@ namespace torvebex.Sensor
             // Mass correction is always on. The result is written to the shared benchtop output
             // and read back from it.
             MathModule.calculate_hectolitre_weight(ref mass, ref volumeLiters, speciesName, ref massCorrectionEnabled, hectoLitreWeightUnit, ref _math_benchtop_output);
-            double hectolitreWeight = MUtils.ReadDouble(_math_benchtop_output.hectolitre_weight);
-            return hectolitreWeight;
+            return MUtils.ReadDouble(_math_benchtop_output.hectolitre_weight);
         }
 
 

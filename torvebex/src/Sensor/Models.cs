@@ -30,25 +30,24 @@ public class Models
 
         /// <summary>
         /// Each array is indexed 0 protein, 1 moisture, 2 carbohydrate, 3 oil, and each needs at
-        /// least four elements or an IndexOutOfRangeException is thrown. The Mean properties are
-        /// filled from the third argument.
+        /// least four elements or an IndexOutOfRangeException is thrown.
         /// </summary>
-        public BenchtopOutPercentages(double[] mins, double[] maxs, double[] medians, double[] stds)
+        public BenchtopOutPercentages(double[] mins, double[] maxs, double[] means, double[] stds)
         {
             ProteinMin = mins[0];
             ProteinMax = maxs[0];
-            ProteinMean = medians[0];
+            ProteinMean = means[0];
             MoistureMin = mins[1];
             MoistureMax = maxs[1];
-            MoistureMean = medians[1];
+            MoistureMean = means[1];
 
             CarbohydrateMax = maxs[2];
             CarbohydrateMin = mins[2];
-            CarbohydrateMean = medians[2];
+            CarbohydrateMean = means[2];
 
             OilMax = maxs[3];
             OilMin = mins[3];
-            OilMean = medians[3];
+            OilMean = means[3];
             
             ProteinStdDev = stds[0];
             MoistureStdDev = stds[1];

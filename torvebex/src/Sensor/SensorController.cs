@@ -38,7 +38,7 @@ namespace torvebex.Sensor
             this.scaleReader = scaleReader;
         }
 
-        // px_drv_api imports
+        // benchtop_device_api imports
         private const string DLLNAME = "benchtop_device_api.dll";
 
 		[DllImport(DLLNAME, CallingConvention = CallingConvention.Cdecl)]
