@@ -4,6 +4,6 @@ namespace torvebex
     {
         public void LogInfo(string message);
         public void LogError(object error);
-        public void LogDebug(string error);
+        public void LogDebug(string message);
     }
 }

@@ -47,6 +47,6 @@ namespace torvebex
             }
         }
 
-        public void LogDebug(string error) => _logger.Debug(error);
+        public void LogDebug(string message) => _logger.Debug(message);
     }
 }

@@ -131,8 +131,7 @@ namespace torvebex.Cloud
         private async Task<List<CombinedCorrectionsResult>?> GetCombinedCorrectionsForDevice(int serialNumber)
         {
             _logger.LogDebug($"GetCombinedCorrectionsForDevice: {serialNumber}");
-            List<CombinedCorrectionsResult>? response = await _cloudService.GetCombinedDeviceCorrectionsForDevice(serialNumber);
-            return response;
+            return await _cloudService.GetCombinedDeviceCorrectionsForDevice(serialNumber);
         }
 
         public async Task SyncDevice(Device device)

@@ -1066,8 +1066,7 @@ namespace torvebex.Database
             using (var conn = Connection)
             {
                 conn.Open();
-                int count = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM MeasurementSession");
-                return count == 0;
+                return conn.ExecuteScalar<int>("SELECT COUNT(*) FROM MeasurementSession") == 0;
             }
         }
 
@@ -1090,10 +1089,10 @@ namespace torvebex.Database
         {
             if (calibrationMap.TryGetValue(calibrationUuid, out var calibration))
             {
-                TextInfo myTI = new CultureInfo("en-US", false).TextInfo;
+                TextInfo textInfo = new CultureInfo("en-US", false).TextInfo;
                 if (calibration?.Name != null)
                 {
-                    return myTI.ToTitleCase(calibration.Name);
+                    return textInfo.ToTitleCase(calibration.Name);
                 }
             }
 
@@ -1104,10 +1103,10 @@ namespace torvebex.Database
         {
             if (calibrationMap.TryGetValue(calibrationUuid, out var calibration))
             {
-                TextInfo myTI = new CultureInfo("en-US", false).TextInfo;
+                TextInfo textInfo = new CultureInfo("en-US", false).TextInfo;
                 if (calibration?.Species == null) return "Unknown";
                 string species = ApplicationConstants.GetSpeciesTranslation(calibration.Species);
-                return myTI.ToTitleCase(species);
+                return textInfo.ToTitleCase(species);
             }
 
             return "Unknown";
@@ -1319,7 +1318,7 @@ namespace torvebex.Database
             var corr = GetDeviceCorrections(deviceSerialNumber);
             var cfg = GetDeviceConfiguration(deviceSerialNumber);
 
-            CombinedCorrectionsResult correction = null; ;
+            CombinedCorrectionsResult correction = null;
             if (corr is not null)
             {
                 foreach (var corrR in corr.Where(corr => corr.calibration == calibrationUuid))

@@ -127,7 +127,7 @@ namespace torvebex.Models
                 nitrogenValues.Add(proteinFraction * 100.0 / 6.25);
             }
 
-            var result = new AdditionalResult
+            return new AdditionalResult
             {
                 Name = "Nitrogen",
                 Description = "N%",
@@ -136,7 +136,6 @@ namespace torvebex.Models
                 Min = nitrogenValues.Count > 0 ? nitrogenValues.Min() : null,
                 Std = nitrogenValues.Count > 0 ? Math.Sqrt(nitrogenValues.Average(x => Math.Pow(x - nitrogenValues.Average(), 2))) : null
             };
-            return result;
         }
     }
 }

@@ -13,10 +13,10 @@ namespace torvebex.Models
             return new UIMeasurement
             {
                 MeasuredAt = m.MeasuredAt,
-                Protein = (double)m.ProteinPercentage!.Value,
-                Moisture = (double)m.MoisturePercentage!.Value,
-                Carbohydrate = (double)m.CarbohydratePercentage!.Value,
-                Oil = (double)m.OilPercentage!.Value,
+                Protein = m.ProteinPercentage!.Value,
+                Moisture = m.MoisturePercentage!.Value,
+                Carbohydrate = m.CarbohydratePercentage!.Value,
+                Oil = m.OilPercentage!.Value,
                 IsOutlier = m.IsOutlier,
             };
         }
