@@ -372,7 +372,7 @@ namespace torvebex.Utils
             string moistureSlope = FmtSlope(m.UserMoisturePercentageSlope);
             string oilCorr = hideOil ? "" : FmtPct(m.UserOilPercentageOffset, settings);
             string oilSlope = hideOil ? "" : FmtSlope(m.UserOilPercentageSlope);
-            string gO = FmtPct(glutenIsoMean, settings);
+            string glutenIsoText = FmtPct(glutenIsoMean, settings);
             // Slopes always use the two-decimal style, whatever the resolution.
             const int slopeStyle = 4;
 
@@ -391,14 +391,14 @@ namespace torvebex.Utils
             row.Append(CreateCell(oilText, settings.Resolution == 0.1 ? 3 : 4));
             row.Append(CreateCell(oilCorr, settings.Resolution == 0.1 ? 3 : 4));
             row.Append(CreateCell(oilSlope, slopeStyle));
-            row.Append(CreateCell(gO, settings.Resolution == 0.1 ? 3 : 4));
+            row.Append(CreateCell(glutenIsoText, settings.Resolution == 0.1 ? 3 : 4));
 
             // This must stay in step with the temperature header in CreateHeaderRowForExcel.
             if (ApplicationConstants.ShowTemperatureFeature)
                 row.Append(CreateCell(m.DisplayTemperature?.ToString() ?? "", 2));
 
             row.Append(CreateCell(m.Notes, 2));
-            row.Append(CreateCell((m.Hectolitre.ToString() ?? ""), 2));
+            row.Append(CreateCell(m.Hectolitre.ToString(), 2));
             row.Append(CreateCell(m.CalibrationVersion ?? "", 2));
             row.Append(CreateCell(m.Device.ToString(), 2));
             row.Append(CreateCell(m.Uuid ?? "", 2));

@@ -142,7 +142,7 @@ public class Factory
         };
     }
 
-    public static Axis[] CreateHistgoramYAxis()
+    public static Axis[] CreateHistogramYAxis()
     {
         return new Axis[]
         {

@@ -17,7 +17,7 @@ namespace torvebex.Utils
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
 
             var dialog = new CustomMessageBox();
-            dialog.ConfigureYesNoStatic(
+            dialog.ConfigureYesNo(
                 Properties.Resources.LanguageChangedMessage,
                 Properties.Resources.LanguageChangedTitle);
 

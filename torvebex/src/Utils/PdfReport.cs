@@ -518,13 +518,12 @@ namespace torvebex.Utils
             // histogram series (one per bin, empty bins included), and the axis labels from the
             // first axis built for the same bins.
             var bins = Factory.CreateHistogramBins(values, AppSettings.Instance.BinSize);
-            var values2 = new ObservableCollection<double>(Factory.CreateHistogram(bins, "", null, AppSettings.Instance.BinSize)[0].Values!.Cast<double>());
-            var xAxes = Factory.CreateHistogramXAxis(bins, AppSettings.Instance.BinSize);
-            var labels = xAxes[0].Labels;
-            for (int i = 0; i < values2.Count; i++)
+            var binCounts = new ObservableCollection<double>(Factory.CreateHistogram(bins, "", null, AppSettings.Instance.BinSize)[0].Values!.Cast<double>());
+            var labels = Factory.CreateHistogramXAxis(bins, AppSettings.Instance.BinSize)[0].Labels;
+            for (int i = 0; i < binCounts.Count; i++)
             {
                 // Add point
-                MigraDoc.DocumentObjectModel.Shapes.Charts.Point point = series.Add(values2[i]);
+                MigraDoc.DocumentObjectModel.Shapes.Charts.Point point = series.Add(binCounts[i]);
                 // Add label to column
                 if (labels is not null)
                 {
@@ -572,15 +571,15 @@ namespace torvebex.Utils
 
         static void ComposePdfSharpWatermark(PdfPage page, XGraphics gfx)
         {
-            XImage jpg = XImage.FromFile("Assets/Images/GS/Watermark.png");
+            XImage watermark = XImage.FromFile("Assets/Images/GS/Watermark.png");
 
             // The theme flag swaps in the alternate watermark asset. Paths are relative to the
             // working directory.
-            if (ApplicationConstants.IS_DJ_THEME_ACTIVATED) jpg = XImage.FromFile("Assets/Images/DORLATIX/Watermark.png");
+            if (ApplicationConstants.IS_DJ_THEME_ACTIVATED) watermark = XImage.FromFile("Assets/Images/DORLATIX/Watermark.png");
 
             // The image is placed a sixth of the way across and an eighth of the way down the
             // page: about 99.2 pt and 105.2 pt on A4.
-            gfx.DrawImage(jpg, page.Width.Point / 6, page.Height.Point / 8, jpg.Size.Width * 2.2, jpg.Size.Height * 2.2);
+            gfx.DrawImage(watermark, page.Width.Point / 6, page.Height.Point / 8, watermark.Size.Width * 2.2, watermark.Size.Height * 2.2);
         }
 
         static void ComposePdfHeader(Section migraDocSection)

@@ -166,7 +166,7 @@ namespace torvebex.Views
         /// <summary>
         /// Yes and No keep the visibility set in XAML; OK, Cancel and both checkboxes are hidden.
         /// </summary>
-        public void ConfigureYesNoStatic(string message, string title)
+        public void ConfigureYesNo(string message, string title)
         {
             SetTitle(title);
             SetMessage(message);

@@ -25,7 +25,7 @@ namespace torvebex.Views
         public SettingsView()
         {
             InitializeComponent();
-            Loaded += MainWindow_Loaded;
+            Loaded += SettingsView_Loaded;
             // Set after InitializeComponent, so the localized resource replaces any title given in
             // the markup.
             Title = Properties.Resources.Settings;
@@ -47,7 +47,7 @@ namespace torvebex.Views
         /// </summary>
         /// <param name="sender">The window that emitted the event.</param>
         /// <param name="e">Event data.</param>
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void SettingsView_Loaded(object sender, RoutedEventArgs e)
         {
             WindowChrome.SetWindowChrome(this, new WindowChrome
             {
