@@ -24,7 +24,7 @@ public class ChartViewModel : Screen
     
     private LiveChartsCore.SkiaSharpView.Axis[] _xAxes = Factory.CreateDiagramXAxis();
     private LiveChartsCore.SkiaSharpView.Axis[] _yAxes =  Factory.CreateDiagramYAxis();
-    private LiveChartsCore.SkiaSharpView.Axis[] _yHistogramAxes =  Factory.CreateHistgoramYAxis();
+    private LiveChartsCore.SkiaSharpView.Axis[] _yHistogramAxes =  Factory.CreateHistogramYAxis();
     private LiveChartsCore.SkiaSharpView.Axis[] _histogramProteinXAxis;
     private LiveChartsCore.SkiaSharpView.Axis[] _histogramMoistureXAxis;
     private LiveChartsCore.SkiaSharpView.Axis[] _histogramCarbohydrateXAxis;
@@ -615,14 +615,10 @@ public class ChartViewModel : Screen
         
         // BinSize is read from settings on every access, so each axis uses the value current at
         // that moment.
-        var binSize = BinSize;
-        HistogramProteinXAxis = Factory.CreateHistogramXAxis(proteinBins, binSize);
-        binSize = BinSize;
-        HistogramMoistureXAxis = Factory.CreateHistogramXAxis(moistureBins, binSize);
-        binSize = BinSize;
-        HistogramCarbohydrateXAxis = Factory.CreateHistogramXAxis(carbohydrateBins, binSize);
-        binSize = BinSize;
-        HistogramOilXAxis = Factory.CreateHistogramXAxis(oilBins, binSize);
+        HistogramProteinXAxis = Factory.CreateHistogramXAxis(proteinBins, BinSize);
+        HistogramMoistureXAxis = Factory.CreateHistogramXAxis(moistureBins, BinSize);
+        HistogramCarbohydrateXAxis = Factory.CreateHistogramXAxis(carbohydrateBins, BinSize);
+        HistogramOilXAxis = Factory.CreateHistogramXAxis(oilBins, BinSize);
         
         NotifyOfPropertyChange(() => HistogramProteinXAxis);
         NotifyOfPropertyChange(() => HistogramMoistureXAxis);

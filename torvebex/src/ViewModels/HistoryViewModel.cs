@@ -72,14 +72,14 @@ namespace torvebex.ViewModels
         /// </summary>
         public Dictionary<string, bool>? ShowOilMap => _dataService.GetHideOilCalibrationMap();
         
-        private bool _IsLoading;
+        private bool _isLoading;
         
         public bool IsLoading
         {
-            get => _IsLoading;
+            get => _isLoading;
             set
             {
-                _IsLoading = value;
+                _isLoading = value;
                 // Ending a load always clears the progress display, including on error paths.
                 if (value == false)
                 {
@@ -429,8 +429,7 @@ namespace torvebex.ViewModels
                             FileName = IS_DJ_THEME_ACTIVATED ? Resources.CSVDefaultFilenameDJ + ".xlsx" : Resources.CSVDefaultFilename + ".xlsx",
                             Title = "Save Excel file"
                         };
-                        var showDialog = saveFileDialog.ShowDialog();
-                        if (showDialog  == true)
+                        if (saveFileDialog.ShowDialog() == true)
                         {
                             var excelSavePath = saveFileDialog.FileName;
                             ExcelFileCreator.WriteMeasurementsToExcel(selectedMeasurements, excelSavePath, _settings, _dataService.GetHideOilCalibrationMap(), glutenIsoResults);
@@ -448,8 +447,7 @@ namespace torvebex.ViewModels
                             FileName = IS_DJ_THEME_ACTIVATED ? Resources.CSVDefaultFilenameDJ + ".csv" : Resources.CSVDefaultFilename + ".csv",
                             Title = Resources.SaveCSVFile
                         };
-                        var showDialog = saveFileDialog.ShowDialog();
-                        if (showDialog == true)
+                        if (saveFileDialog.ShowDialog() == true)
                         {
                             var csvSavePath = saveFileDialog.FileName;
                             await CsvCreator.WriteMeasurementsToCsv(selectedMeasurements, csvSavePath, _settings, _dataService.GetHideOilCalibrationMap(), glutenIsoResults);
@@ -528,12 +526,11 @@ namespace torvebex.ViewModels
                 // progress value.
                 _itemsUploadedValue = 0;
                 var unsuppliedDeviceCorrections = _dataService.GetOfflineDeviceCorrections();
-                var session = MeasurementSessions.Count(ms => ms.IsSelected);
-                var count = unsuppliedDeviceCorrections.Count;
+                var selectedSessionCount = MeasurementSessions.Count(ms => ms.IsSelected);
                 // Total is the selected sessions plus every pending device correction, so progress
                 // runs 0 to 1 across both phases. With 2 pending corrections and 3 sessions the
                 // total is 5, and after 3 reported items the bar shows 0.6.
-                _totalItemsToUpload = session + count;
+                _totalItemsToUpload = selectedSessionCount + unsuppliedDeviceCorrections.Count;
  
                 // Pending device corrections are uploaded before any session. Each one is marked
                 // uploaded right after its own upload, so a failure partway leaves only the
@@ -600,7 +597,7 @@ namespace torvebex.ViewModels
         private async void CloudMeasurementChanged(MeasurementSession session)
         {
             var msgBox = new CustomMessageBox();
-            msgBox.ConfigureYesNoStatic(Resources.MeasurementUpdateCloudMessage, Resources.MeasurementConfirmationTitle);
+            msgBox.ConfigureYesNo(Resources.MeasurementUpdateCloudMessage, Resources.MeasurementConfirmationTitle);
             msgBox.ShowAndAwaitResult();
             // Answering No keeps the cloud copy unchanged while the local edit is still saved.
             if (msgBox.MessageBoxResult == CustomMessageBoxResult.Yes)

@@ -124,9 +124,9 @@ public class IBAViewModel : Screen
 
     private string? proteinIBAValue;
     private double? MoistureIBA;
-    private string? moistureBAValue;
+    private string? moistureIBAValue;
     private double? OilIBA;
-    private string? oilBAValue;
+    private string? oilIBAValue;
     private double? GlutenISOIBA;
     private string? glutenISOIBAValue;
     private double? GlutenGOSTIBA;
@@ -173,7 +173,7 @@ public class IBAViewModel : Screen
             // Clearing the correction is not allowed. Loading with no cloud data assigns an
             // all-default result instead of null.
             ArgumentNullException.ThrowIfNull(value);
-            _logger.LogDebug($"Current correction: " +
+            _logger.LogDebug("Current correction: " +
                              $"P_off={value.protein_percentage_offset}, " +
                              $"P_slope={value.protein_percentage_slope}, " +
                              $"M_off={value.moisture_percentage_offset}, " +
@@ -234,7 +234,7 @@ public class IBAViewModel : Screen
             // The backing field is assigned only after every text setter has run. ValidateIBAForm
             // returns early while it is still null, so the first load does not enable saving.
             _currentCorrection = value;
-            IBACreatedAt = value.created_at.ToString() ?? "";
+            IBACreatedAt = value.created_at.ToString();
             NotifyOfPropertyChange(() => CurrentCorrection);
         }
     }
@@ -335,7 +335,7 @@ public class IBAViewModel : Screen
 
     public string? MoistureIBAValue
     {
-        get => moistureBAValue;
+        get => moistureIBAValue;
         set
         {
             value = value?.Replace(',', '.');
@@ -351,7 +351,7 @@ public class IBAViewModel : Screen
                 IBAErrorStatus = error;
             }
 
-            moistureBAValue = value;
+            moistureIBAValue = value;
             ValidateIBAForm();
             NotifyOfPropertyChange(() => MoistureIBAValue);
         }
@@ -359,7 +359,7 @@ public class IBAViewModel : Screen
 
     public string? OilIBAValue
     {
-        get => oilBAValue;
+        get => oilIBAValue;
         set
         {
             value = value?.Replace(',', '.');
@@ -375,7 +375,7 @@ public class IBAViewModel : Screen
                 IBAErrorStatus = error;
             }
 
-            oilBAValue = value;
+            oilIBAValue = value;
             ValidateIBAForm();
             NotifyOfPropertyChange(() => OilIBAValue);
         }
@@ -623,7 +623,7 @@ public class IBAViewModel : Screen
 
     public async Task SaveDeviceCorrection()
     {
-        _logger.LogDebug($"Save device correction");
+        _logger.LogDebug("Save device correction");
         ValidateIBAForm();
         if (!IsDeviceCorrectionSaveEnabled)
         {
@@ -632,7 +632,7 @@ public class IBAViewModel : Screen
 
         if (SelectedDevice == null || SelectedIBACalibration == null)
         {
-            _logger.LogError($"Selected device or calibration is null");
+            _logger.LogError("Selected device or calibration is null");
             IBAErrorStatus = Properties.Resources.IBASaveFailedMessage;
             return;
         }
@@ -718,7 +718,7 @@ public class IBAViewModel : Screen
 
     private async Task LoadDeviceCorrections()
     {
-        _logger.LogDebug($"Load device corrections");
+        _logger.LogDebug("Load device corrections");
 
         // A device and a calibration are both required. With either one missing, the screen keeps
         // whatever it was showing.
@@ -853,7 +853,7 @@ public class IBAViewModel : Screen
                                         oilSlopeChanged;
         if (!IsDeviceCorrectionSaveEnabled)
         {
-            IBACreatedAt = CurrentCorrection.created_at.ToString() ?? "";
+            IBACreatedAt = CurrentCorrection.created_at.ToString();
         }
     }
 }

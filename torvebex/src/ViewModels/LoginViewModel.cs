@@ -64,7 +64,7 @@ namespace torvebex.ViewModels
             get { return _loadingText; }
             set { _loadingText = value; NotifyOfPropertyChange(() => LoadingText); }
         }
-        public bool StaginArea => ApplicationConstants.USE_STAGING;
+        public bool StagingArea => ApplicationConstants.USE_STAGING;
 
         private bool _isLoginButtonEnabled = true;
 
@@ -112,7 +112,7 @@ namespace torvebex.ViewModels
                 {
                     _logger.LogDebug("AppUpdateAvailable");
                     CustomMessageBox updateMessageBox = new CustomMessageBox();
-                    updateMessageBox.ConfigureYesNoStatic(Resources.AppUpdateAvailableMessage, Resources.AppUpdateAvailableTitle);
+                    updateMessageBox.ConfigureYesNo(Resources.AppUpdateAvailableMessage, Resources.AppUpdateAvailableTitle);
 
                     if (updateMessageBox.ShowAndAwaitResult() == CustomMessageBoxResult.Yes)
                     {
@@ -213,7 +213,7 @@ namespace torvebex.ViewModels
                     {
                         CustomMessageBox.ShowErrorStatic(result.Item2, Resources.ErrorLogin, true);
                         IsLoading = false;
-                        LoadingText = ""; ;
+                        LoadingText = "";
                         IsLoginButtonEnabled = true;
                     });
 

@@ -62,7 +62,7 @@ public class MainViewModel : Conductor<object>.Collection.OneActive,
     private string _currentTime;
     private string _deviceSerialNumber;
 
-    public bool StaginArea => ApplicationConstants.USE_STAGING;
+    public bool StagingArea => ApplicationConstants.USE_STAGING;
   
     public bool IsMeasureViewActive { get; private set; }
     public bool IsHistoryViewActive { get; private set; }
@@ -218,7 +218,7 @@ public class MainViewModel : Conductor<object>.Collection.OneActive,
 
         // Handlers run on the thread that published the message, not always the UI thread.
         // Handlers that change the view therefore go through the Dispatcher.
-        _eventAggregator.SubscribeOnPublishedThread((this));
+        _eventAggregator.SubscribeOnPublishedThread(this);
 
         DisplayName = "DalreRix";
 
@@ -290,10 +290,10 @@ public class MainViewModel : Conductor<object>.Collection.OneActive,
                 // if the dialog returns nothing else.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var brivoVel = new CustomMessageBox();
-                    brivoVel.ConfigureYesNoStatic(Properties.Resources.AppUpdateAvailableMessage,
+                    var messageBox = new CustomMessageBox();
+                    messageBox.ConfigureYesNo(Properties.Resources.AppUpdateAvailableMessage,
                         Properties.Resources.AppUpdateAvailableTitle);
-                    result = brivoVel.ShowAndAwaitResult();
+                    result = messageBox.ShowAndAwaitResult();
 
                 });
                 if (result == CustomMessageBoxResult.Yes)
@@ -325,37 +325,37 @@ public class MainViewModel : Conductor<object>.Collection.OneActive,
             Application.Current.Dispatcher.Invoke(() =>
             {
                 System.Media.SystemSounds.Exclamation.Play();
-                var brivoVel = new CustomMessageBox();
+                var messageBox = new CustomMessageBox();
                 // The update kind string chooses the message text. Any unlisted value falls back
                 // to the calibration text.
                 switch (updatesAvailable)
                 {
                     case "calibration":
                     case "calibration_vectors":
-                        brivoVel.ConfigureYesNoStatic(Properties.Resources.CalibrationUpdatesAvailable,
+                        messageBox.ConfigureYesNo(Properties.Resources.CalibrationUpdatesAvailable,
                             Properties.Resources.UpdatesAvailable);
                         break;
                     case "device_configuration":
                     case "device":
-                        brivoVel.ConfigureYesNoStatic(Properties.Resources.SensorSettingsAvailable,
+                        messageBox.ConfigureYesNo(Properties.Resources.SensorSettingsAvailable,
                             Properties.Resources.UpdatesAvailable);
                         break;
                     case "area_correction":
                     case "device_correction":
                     case "factory_correction":
                     case "grain_network_correction":
-                        brivoVel.ConfigureYesNoStatic(Properties.Resources.CorrectionUpdatesAvailable,
+                        messageBox.ConfigureYesNo(Properties.Resources.CorrectionUpdatesAvailable,
                             Properties.Resources.UpdatesAvailable);
                         break;
                     default:
-                        brivoVel.ConfigureYesNoStatic(Properties.Resources.CalibrationUpdatesAvailable,
+                        messageBox.ConfigureYesNo(Properties.Resources.CalibrationUpdatesAvailable,
                             Properties.Resources.UpdatesAvailable);
                         break;
                 }
 
                 // Only Yes starts a sync. The sync is started without awaiting because this lambda
                 // runs synchronously inside Invoke. Any result value not listed throws.
-                switch (brivoVel.ShowAndAwaitResult())
+                switch (messageBox.ShowAndAwaitResult())
                 {
                     case CustomMessageBoxResult.Yes:
                         _ = SyncSettings();

@@ -136,7 +136,7 @@ public class ScaleStepsViewModel : Screen
             // A reading without mass is treated as 0 g. That value falls below NonZeroThreshold
             // and resets stability.
             CurrentWeight = reading.MassGrams ?? 0.0;
-            // A reading with a default timestamp is given the local time, so a missing timestamp
+            // A reading with a default timestamp is given the current time, so a missing timestamp
             // does not look stale.
             _lastReadingUtc = reading.TimestampUtc == default ? DateTime.UtcNow : reading.TimestampUtc;
             IsScaleWarningVisible = false;

@@ -147,7 +147,7 @@ namespace torvebex.ViewModels
             set
             {
                 _state = value;
-                _logger.LogDebug("=== " + "State: " + value.ToString());
+                _logger.LogDebug("=== State: " + value);
 
                 // Run on UI thread
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
@@ -215,12 +215,10 @@ namespace torvebex.ViewModels
                                 ButtonContent = torvebex.Properties.Resources.UpdateSensor;
                                 IsLoading = false;
                                 LoadingStatus = torvebex.Properties.Resources.SensorCompatibilityError;
-                                var strTmpl = torvebex.Properties.Resources.ErrorSensorVersionMismatch;
-                                var arg0 = sensorSWVersion;
                                 // The supported version shown depends on the sensor type, matching
                                 // the check in CheckSensor.
-                                var arg1 = _measurementCoordinator.GetSensorType() != SensorType.Ethernet ? (object)ApplicationConstants.SupportedUSBSensorSwVersion : ApplicationConstants.SupportedEthernetSwVersion;
-                                LoadingInfo = string.Format(strTmpl, arg0, arg1);
+                                var supportedVersion = _measurementCoordinator.GetSensorType() != SensorType.Ethernet ? (object)ApplicationConstants.SupportedUSBSensorSwVersion : ApplicationConstants.SupportedEthernetSwVersion;
+                                LoadingInfo = string.Format(torvebex.Properties.Resources.ErrorSensorVersionMismatch, sensorSWVersion, supportedVersion);
                                 ShowConnectSensorButton = true;
                                 ShowProgressBar = false;
                                 break;
@@ -479,7 +477,6 @@ namespace torvebex.ViewModels
         {
             State = SensorState.SensorUpdateFailed;
             _logger.LogError($"SensorException: {e}");
-            return;
         }
 
         private async Task SensorUpdateComplete()

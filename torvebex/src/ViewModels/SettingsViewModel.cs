@@ -58,9 +58,9 @@ public class SettingsViewModel : LanguageChangeViewModelBase
     public bool ChinaModeActivated => false;
     
     /// <summary>
-    /// Gets a value indicating whether the DJ theme is activated.
+    /// Gets a value indicating whether MELLERIX is activated.
     /// </summary>
-    public bool DJThemeActivated => ApplicationConstants.MELLERIX;
+    public bool MellerixActivated => ApplicationConstants.MELLERIX;
     
     /// <summary>
     /// Gets or sets the user email.
@@ -1005,7 +1005,7 @@ public class SettingsViewModel : LanguageChangeViewModelBase
     public void Logout()
     {
         var messageBox = new CustomMessageBox();
-        messageBox.ConfigureYesNoStatic(Resources.LogOutMessage, Resources.LogOutTitle);
+        messageBox.ConfigureYesNo(Resources.LogOutMessage, Resources.LogOutTitle);
         var logoutConfirmed = messageBox.ShowAndAwaitResult();
         // Any answer other than Yes leaves the session untouched. On Yes, both cloud and local
         // sessions are ended before the application shuts down.
